@@ -61,7 +61,7 @@ namespace WebDedip_vASP
 			catch (Exception ex)
 			{
 				Global.Logger.Error("", ex);
-				ret = new object[] {DateTime.UtcNow, ex};
+				ret = new object[] {DateTime.UtcNow, ex.Message};
 			}
 			finally
 			{
@@ -84,7 +84,7 @@ namespace WebDedip_vASP
 			catch (Exception ex)
 			{
 				Global.Logger.Error("", ex);
-				ret = new object[] {DateTime.UtcNow, ex};
+				ret = new object[] {DateTime.UtcNow, ex.Message};
 			}
 			finally
 			{
@@ -108,6 +108,7 @@ namespace WebDedip_vASP
 		}
 
 		[WebMethod]
+		[XmlInclude(typeof(ProcFilesAndOutput)), XmlInclude(typeof(Error))]
 		public DedipAgentWebSvcResult CompileSourceFiles(int procId)
 		{
 			DedipAgentWebSvcResult result = null;
@@ -131,6 +132,7 @@ namespace WebDedip_vASP
 		}
 
 		[WebMethod]
+		[XmlInclude(typeof(ProcFilesAndOutput)), XmlInclude(typeof(Error))]
 		public object RunProc(int procId, bool forwardOutputFiles)
 		{
 			object ret = null;
@@ -165,7 +167,7 @@ namespace WebDedip_vASP
 			catch (Exception ex)
 			{
 				Global.Logger.Error("", ex);
-				ret = new object[] {DateTime.UtcNow, ex};
+				ret = new object[] {DateTime.UtcNow, ex.Message};
 			}
 			finally
 			{
@@ -186,7 +188,7 @@ namespace WebDedip_vASP
 			catch (Exception ex)
 			{
 				Global.Logger.Error("", ex);
-				return new object[] {DateTime.UtcNow, ex};
+				return new object[] {DateTime.UtcNow, ex.Message};
 			}
 			finally
 			{
@@ -195,6 +197,7 @@ namespace WebDedip_vASP
 		}
 
 		[WebMethod]
+		[XmlInclude(typeof(ProcFilesAndOutput)), XmlInclude(typeof(Error))]
 		public object GetProcFilesAndOutput(int procId, bool buildOutput)
 		{
 			object ret = null;
@@ -230,7 +233,7 @@ namespace WebDedip_vASP
 			catch (Exception ex)
 			{
 				Global.Logger.Error("", ex);
-				ret = new object[] {DateTime.UtcNow, ex};
+				ret = new object[] {DateTime.UtcNow, ex.Message};
 			}
 			finally
 			{
@@ -253,7 +256,7 @@ namespace WebDedip_vASP
 			catch (Exception ex)
 			{
 				Global.Logger.Error("", ex);
-				ret = new object[] {DateTime.UtcNow, ex};
+				ret = new object[] {DateTime.UtcNow, ex.Message};
 			}
 			finally
 			{
@@ -276,7 +279,7 @@ namespace WebDedip_vASP
 			catch (Exception ex)
 			{
 				Global.Logger.Error("", ex);
-				ret = new object[] {DateTime.UtcNow, ex};
+				ret = new object[] {DateTime.UtcNow, ex.Message};
 			}
 			finally
 			{

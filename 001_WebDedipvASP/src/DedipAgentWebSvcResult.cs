@@ -9,11 +9,13 @@ namespace WebDedip_vASP {
     
     public class Error : DedipAgentWebSvcResult {
         public DateTime UtcDateTimeExceptionOccurred;
-        public Exception ExceptionThatOccurred;
+        public String ExceptionThatOccurred;
         
+        public Error () {}
+
         public Error (DateTime dateTime, Exception e) {
             this.UtcDateTimeExceptionOccurred = dateTime;
-            this.ExceptionThatOccurred = e;
+            this.ExceptionThatOccurred = e.Message;
         }
     }
 

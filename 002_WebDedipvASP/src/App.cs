@@ -476,7 +476,7 @@ namespace WebDedip_vASP
 						if(agentIds.Count > 0) //Are there any nodes to send the input files to?
 						{
 							DataTable inputFileNamesTable = SQLOps.GetDataTable(inputFileNames,"InputFileNames","File_Id","File_Name");
-							DataTable inputFileContentTable = SQLOps.GetDataTable(Global.DedipServerPath + "\\" + ownerId + "\\" + appId + "\\InputFiles.data",XmlReadMode.Auto);
+							DataTable inputFileContentTable = SQLOps.GetDataTable(Global.DedipServerPath + "\\" + ownerId + "\\" + appId + "\\InputFiles.data",0);
 
 							for(int i = 0; i < agentIds.Count; i++)
 							{

@@ -12,7 +12,7 @@ namespace WebDedip_vASP {
 
 	public class DedipTreeView : System.Web.UI.Page {
 
-	protected TreeView treeView;
+	protected Microsoft.Web.UI.WebControls.TreeView treeView;
 	
 	private void Page_Load(object sender, System.EventArgs e) {
 		Response.Cache.SetCacheability( HttpCacheability.NoCache ); // Prevent caching for this page

@@ -1,0 +1,1 @@
+<%@ Application Inherits="WebDedip_vASP.Global" %>
