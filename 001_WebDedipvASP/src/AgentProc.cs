@@ -280,7 +280,7 @@ namespace WebDedip_vASP {
                     fs = File.OpenRead(file);
                     fileContent = new Byte[fs.Length];
                     fs.Read(fileContent, 0, fileContent.Length);
-                    dr["FileName"] = fs.Name.Substring(fs.Name.LastIndexOf(@"\") + 1);
+                    dr["FileName"] = Path.GetFileName(fs.Name);
                     dr["FileLength"] = fs.Length;
                     dr["FileContent"] = fileContent;
                     fs.Close();
@@ -426,8 +426,29 @@ namespace WebDedip_vASP {
             return filePath;
         }
 
+        /// <summary>
+        /// Copies the output files named in the first table of intermediateFilesDS (field FileName) into destNodePath.
+        /// A named file that the process did not produce fails the forwarding.
+        /// </summary>
         public void ForwardOutputFiles(string destNodePath, DataSet intermediateFilesDS)
         {
+            this.busy = true;
+            try
+            {
+                Directory.CreateDirectory(destNodePath);
+                foreach (DataRow row in intermediateFilesDS.Tables[0].Rows)
+                {
+                    String fileName = (String)row["FileName"];
+                    String filePath = CombineInside(this.procDirPath + @"\Output", fileName);
+                    if (!File.Exists(filePath))
+                        throw new FileNotFoundException("Intermediate file '" + fileName + "' was not produced by the process.", fileName);
+                    File.Copy(filePath, CombineInside(destNodePath, fileName), true);
+                }
+            }
+            finally
+            {
+                this.busy = false;
+            }
         }
         #endregion
     }

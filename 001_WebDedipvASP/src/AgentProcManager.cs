@@ -172,6 +172,14 @@ namespace WebDedip_vASP {
             return GetProcFilesAndOutput(agentProc, true);
         }
 
+        /// <summary>
+        /// Copies the named output files of a process into the Executables folder of a dependent process.
+        /// </summary>
+        public static void ForwardOutputFiles(string serverHostAddress, int procId, string destNodePath, DataSet intermediateFilesDS)
+        {
+            GetAgentProc(serverHostAddress, procId).ForwardOutputFiles(destNodePath, intermediateFilesDS);
+        }
+
         public static void SuspendProc(string serverHostAddress, int procId)
         {
             AgentProc agentProc = GetAgentProc(serverHostAddress, procId);

@@ -163,6 +163,7 @@ namespace WebDedip_vASP
 			try
 			{
 				NDC.Push(Context.Request.UserHostAddress + " :: " + procId);
+				AgentProcManager.ForwardOutputFiles(Context.Request.UserHostAddress, procId, destNodePath, intermediateFilesDS);
 			}
 			catch (Exception ex)
 			{

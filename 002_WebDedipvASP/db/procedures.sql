@@ -199,7 +199,7 @@ END//
 DROP PROCEDURE IF EXISTS GetDedipAgents//
 CREATE PROCEDURE GetDedipAgents()
 BEGIN
-  SELECT id, name, url FROM agents ORDER BY id;
+  SELECT id, name, url, IFNULL(data_folder, '') FROM agents ORDER BY id;
 END//
 
 -- ===== procs =====
@@ -370,18 +370,32 @@ BEGIN
    ORDER BY s.col_num, d.col_num;
 END//
 
--- Inserts a dependency: an FT proc at (row, col) from source to dest; returns its id.
+-- Inserts a dependency: an FT proc at (row, col) from source to dest; returns its id. It has
+-- nothing to build, so it is Ready from the start and App.BuildProcs counts it ready.
 DROP PROCEDURE IF EXISTS InsertFT//
 CREATE PROCEDURE InsertFT(IN sourceProcId INT, IN destProcId INT, IN app_Id INT,
                           IN `row` SMALLINT, IN col SMALLINT, OUT depId INT)
 BEGIN
   INSERT INTO procs (app_id, proc_name, row_num, col_num, status, proc_action, source_proc_id, dest_proc_id)
-  VALUES (app_Id, 'FT', `row`, col, 'Raw', 0, sourceProcId, destProcId);
+  VALUES (app_Id, 'FT', `row`, col, 'Ready', 0, sourceProcId, destProcId);
   SET depId = LAST_INSERT_ID();
 END//
 
 -- Names of the dependency's source and destination procs, and the destination's id
 -- ('', '', -1 when not found).
+-- The procs just before and after a proc in its app's graph (for a proc the dependencies that
+-- feed it and that it feeds, for a dependency its source and its destination), then for a
+-- dependency the names of the intermediate files it carries.
+DROP PROCEDURE IF EXISTS GetProcDeps//
+CREATE PROCEDURE GetProcDeps(IN procId INT)
+BEGIN
+  SELECT id FROM procs WHERE proc_name = 'FT' AND dest_proc_id = procId
+  UNION ALL SELECT source_proc_id FROM procs WHERE id = procId AND proc_name = 'FT';
+  SELECT id FROM procs WHERE proc_name = 'FT' AND source_proc_id = procId
+  UNION ALL SELECT dest_proc_id FROM procs WHERE id = procId AND proc_name = 'FT';
+  SELECT file_name FROM dep_files WHERE dep_id = procId ORDER BY id;
+END//
+
 DROP PROCEDURE IF EXISTS GetFTSourceDestProcName//
 CREATE PROCEDURE GetFTSourceDestProcName(IN depId INT, OUT sourceProcName VARCHAR(13),
                                          OUT destProcName VARCHAR(13), OUT destProcId INT)

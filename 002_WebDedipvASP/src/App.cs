@@ -610,12 +610,72 @@ namespace WebDedip_vASP
 			}
 		}
 
+		/// <summary>
+		/// Runs on a thread started by AppManager.RunApp. Every proc waits as Pending, and the
+		/// beginning procs, those no dependency feeds, start.
+		/// </summary>
 		public void Run() 
 		{
+			try
+			{
+				UpdateAppStatus("Running");
+				numReadyProcs = numRunningProcs = numSuspendedProcs = 0;
+				numProcsCompletedNormally = numProcsCompletedAbnormally = 0;
+				numPendingProcs = appProcs.Count;
+
+				ArrayList beginningProcIds = new ArrayList();
+				foreach(DictionaryEntry proc in appProcs)
+				{
+					Proc p = (Proc) proc.Value;
+					p.UpdateProcStatus("Pending");
+					if(p.GetParentDeps().Count == 0)
+						beginningProcIds.Add(p.ProcId);
+				}
+
+				lock(this)
+				{
+					RunChildProcs(beginningProcIds);
+				}
+			}
+			catch(Exception ex) 
+			{ 
+				using(NDC.Push(""))
+				{
+					Global.Logger.Error("Error running application.",ex);
+				}
+			}
 		}
 
+		/// <summary>
+		/// Starts each pending proc whose parents have all completed normally, and skips each one
+		/// of which a parent did not.
+		/// </summary>
 		public void RunChildProcs(ArrayList childProcIds) 
 		{
+			foreach(int childProcId in childProcIds)
+			{
+				Proc child = GetProc(childProcId);
+				if(!child.ProcStatus.Equals("Pending"))
+					continue;
+
+				bool parentsCompletedNormally = true;
+				bool parentsFailed = false;
+				foreach(int parentProcId in child.GetParentDeps())
+				{
+					string parentStatus = GetProc(parentProcId).ProcStatus;
+					parentsCompletedNormally &= parentStatus.Equals("Normal Completion");
+					parentsFailed |= parentStatus.Equals("Abnormal Completion") || parentStatus.Equals("Skipped");
+				}
+
+				if(parentsCompletedNormally)
+				{
+					numPendingProcs--;
+					numRunningProcs++;
+					child.Run();
+				}
+				else if(parentsFailed)
+					child.Skip();
+			}
 		}
 
 		/// <summary>
@@ -659,8 +719,12 @@ namespace WebDedip_vASP
 				((Proc) proc.Value).Abort();
 		}
 
+		/// <summary>
+		/// Runs the application again from its start.
+		/// </summary>
 		public void Restart()
 		{
+			Run();
 		}
 
 		//

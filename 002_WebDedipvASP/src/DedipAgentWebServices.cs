@@ -36,7 +36,7 @@ namespace WebDedip_vASP
 				SqlDataReader rdr = cmd.ExecuteReader( CommandBehavior.CloseConnection | CommandBehavior.SingleResult );
 				while( rdr.Read() )
 					// Create KeyValue pair, Key = agent Id, Value = DedipAgentWebServiceProxy object
-					agentWebServices.Add( rdr.GetInt32( 0 ), new DedipAgentWebServiceProxy( rdr.GetInt32( 0 ), rdr.GetString( 1 ), rdr.GetString( 2 ) ) );
+					agentWebServices.Add( rdr.GetInt32( 0 ), new DedipAgentWebServiceProxy( rdr.GetInt32( 0 ), rdr.GetString( 1 ), rdr.GetString( 2 ), rdr.GetString( 3 ) ) );
 
 				rdr.Close();
 			}
@@ -100,13 +100,18 @@ namespace WebDedip_vASP
 		private string agentName;
 		private System.Net.WebRequest webRequest;
 
+		private string dataFolder;
+
 		public int AgentId { get { return agentId; } }
 		public string AgentName { get { return agentName; } }
+		// Where the agent keeps this server's apps
+		public string DataFolder { get { return dataFolder; } }
 
-		public DedipAgentWebServiceProxy( int agentId, string agentName, string url )
+		public DedipAgentWebServiceProxy( int agentId, string agentName, string url, string dataFolder )
 		{
 			this.agentId = agentId;
 			this.agentName = agentName;
+			this.dataFolder = dataFolder;
 			base.Url = url;
 		}
 

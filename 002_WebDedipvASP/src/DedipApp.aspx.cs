@@ -73,7 +73,7 @@ namespace WebDedip_vASP
 
                     if (app.AppStatus.Equals("Configured"))
                         buildRunBtn.Click += new EventHandler(BuildApp);
-                    else if (app.AppStatus.Equals("Ready"))
+                    else if (app.AppStatus.Equals("Ready") || app.AppStatus.Equals("Normal Build"))
                         buildRunBtn.Click += new EventHandler(RunApp);
                     break;
             }
@@ -101,7 +101,7 @@ namespace WebDedip_vASP
 
                     if (app.AppStatus.Equals("Configured"))
                         buildRunBtn.Text = "Build App";
-                    else if (app.AppStatus.Equals("Ready"))
+                    else if (app.AppStatus.Equals("Ready") || app.AppStatus.Equals("Normal Build"))
                         buildRunBtn.Text = "Run App";
                     else
                         buildRunBtn.Enabled = false;
@@ -126,7 +126,7 @@ namespace WebDedip_vASP
 
                         if (app.AppStatus.Equals("Configured"))
                             buildRunBtn.Text = "Build App";
-                        else if (app.AppStatus.Equals("Ready"))
+                        else if (app.AppStatus.Equals("Ready") || app.AppStatus.Equals("Normal Build"))
                             buildRunBtn.Text = "Run App";
                         else
                             buildRunBtn.Enabled = false;

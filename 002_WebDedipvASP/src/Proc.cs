@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.Net;
 using System.Collections;
 using System.Collections.Specialized;
+using System.Text;
 using log4net;
 
 namespace WebDedip_vASP{
@@ -54,6 +55,7 @@ namespace WebDedip_vASP{
 			private bool inputRequest;
 			private Proc.ProcActions procAction;
 			private DateTime irTimeoutDate;
+			private string statusBeforeAbort;
 
 
 		public ProcActions ProcAction{
@@ -591,6 +593,7 @@ namespace WebDedip_vASP{
 				}else{
 					UpdateProcStatus("Ready");
 					UpdateProcAction(ProcActions.COMPLETED);
+					UpdateProcAction(ProcActions.NONE);
 					currentApp.NumReadyProcs++;
 					currentApp.NumBuildingProcs--;
 				}
@@ -627,7 +630,6 @@ namespace WebDedip_vASP{
 				wamexception = we.Message;
 			}
 			App currentApp = AppManager.GetApp(appId);
-			currentApp.NumBuildingProcs--;
 			if((wamexception.Equals("")) && 
 					result.GetType() == typeof(ProcFilesAndOutput)){
 				// The action steps through GET_BUILD_OUTPUT, COMPLETED, then NONE. A crash part
@@ -648,6 +650,7 @@ namespace WebDedip_vASP{
 							expInfo.UtcDateTime + "   " + expInfo.Error.Message);
 				}
 			}
+			currentApp.NumBuildingProcs--;
 		}
 		private void GetProcFilesAndOutput(bool buildOutput){
 			procStatus = "Retrieving " + (buildOutput ? "Build" : "Run") + " Output";
@@ -656,16 +659,61 @@ namespace WebDedip_vASP{
 					new AsyncCallback(GetProcFilesAndOutput_CallBack), dedipAgentService);
 		}
 		private void GetProcFilesAndOutput_CallBack(IAsyncResult ar){
-			object[] results = null;
+			object result = null;
 			string wamexception = "";
 			DedipAgentWebServiceProxy dedipAgentService = (DedipAgentWebServiceProxy)ar.AsyncState;
+			try{
+				result = dedipAgentService.EndGetProcFilesAndOutput(ar);
+			}catch(WebException we){
+				using(NDC.Push(ownerId + " :: " + appId + " :: " + procId)){
+					Global.Logger.Error("", we);
+				}
+				wamexception = we.Message;
+			}
+			App currentApp = AppManager.GetApp(appId);
+			bool buildOutput = (procAction == ProcActions.GET_BUILD_OUTPUT_FROM_AGENT);
+			if(wamexception.Equals("") && 
+					result.GetType() == typeof(ProcFilesAndOutput)){
+				SaveProcOutput(buildOutput, (ProcFilesAndOutput)result);
+				UpdateProcAction(ProcActions.COMPLETED);
+				if(buildOutput){
+					UpdateProcStatus("Ready");
+					UpdateProcAction(ProcActions.NONE);
+					currentApp.NumReadyProcs++;
+					currentApp.NumBuildingProcs--;
+				}else
+					CompleteNormally(currentApp);
+				return;
+			}
+			if(!wamexception.Equals(""))
+				errors.Add(DateTime.UtcNow + "   " + wamexception);
+			else{
+				ExceptionInfo expInfo = (ExceptionInfo)result;
+				errors.Add(
+						expInfo.UtcDateTime + "   " + expInfo.Error.Message);
+			}
+			if(buildOutput){
+				UpdateProcStatus("Abnormal Build");
+				currentApp.NumBuildingProcs--;
+			}else
+				CompleteAbnormally(currentApp);
 		}
 		public void Run(){
 			switch(procAction){
 			case ProcActions.NONE:
                                 // set procstatus to "running" to prevent web app from calling stop query
 				procStatus = "Running";
+				statusBeforeAbort = null;
+				// A dependency runs by forwarding its intermediate files to its destination.
+				if(procName.Equals("FT")){
+					UpdateProcAction(ProcActions.FORWARD_INTERMEDIATE_FILES_TO_DEPENDENT_PROCS);
+					ForwardOutputFiles();
+					break;
+				}
 				DedipAgentWebServiceProxy dedipAgentService = DedipAgentWebServiceManager.GetDedipAgentWebService(nodeId);
+				// With child dependencies the agent keeps the outputs for them to be forwarded.
+				IAsyncResult ar1 = dedipAgentService.BeginRunProc(procId, GetChildDeps().Count > 0,
+						new AsyncCallback(RunProc_CallBack), dedipAgentService);
 				break;
 			case ProcActions.GET_RUN_OUTPUT_FROM_AGENT:
 				GetProcFilesAndOutput(false);
@@ -680,21 +728,24 @@ namespace WebDedip_vASP{
 			string wamexception = "";
 			DedipAgentWebServiceProxy dedipAgentService = (DedipAgentWebServiceProxy)ar.AsyncState;
 			try{
+				result = dedipAgentService.EndRunProc(ar);
 			}catch(WebException we){
 				using(NDC.Push(ownerId + " :: " + appId + " :: " + procId)){
 					Global.Logger.Error("", we);
 				}
 				wamexception = we.Message;
 			}
+			// An aborted run is counted by AbortProc_CallBack.
+			if(statusBeforeAbort != null)
+				return;
 			App currentApp = AppManager.GetApp(appId);
 			if(wamexception.Equals("") && 
 					result.GetType() == typeof(ProcFilesAndOutput)){
 				UpdateProcAction(ProcActions.GET_RUN_OUTPUT_FROM_AGENT);
 				SaveProcOutput(false, (ProcFilesAndOutput)result);
+				UpdateProcAction(ProcActions.COMPLETED);
+				CompleteNormally(currentApp);
 			}else{
-				UpdateProcStatus("Abnormal Completion");
-				currentApp.NumRunningProcs--;
-				currentApp.NumProcsCompletedAbnormally++;
 				if(!wamexception.Equals(""))
 					errors.Add(DateTime.UtcNow + "   " + wamexception);
 				else{
@@ -702,15 +753,71 @@ namespace WebDedip_vASP{
 					errors.Add(
 							expInfo.UtcDateTime + "   " + expInfo.Error.Message);
 				}
+				CompleteAbnormally(currentApp);
 			}
 		}
+		/// <summary>
+		/// Ends a run normally: the counters move and the children whose parents are all done may start.
+		/// </summary>
+		private void CompleteNormally(App currentApp){
+			UpdateProcStatus("Normal Completion");
+			UpdateProcAction(ProcActions.NONE);
+			lock(currentApp){
+				currentApp.NumRunningProcs--;
+				currentApp.NumProcsCompletedNormally++;
+				currentApp.RunChildProcs(GetChildDeps());
+			}
+		}
+		private void CompleteAbnormally(App currentApp){
+			UpdateProcStatus("Abnormal Completion");
+			UpdateProcAction(ProcActions.NONE);
+			lock(currentApp){
+				currentApp.NumRunningProcs--;
+				currentApp.NumProcsCompletedAbnormally++;
+				currentApp.RunChildProcs(GetChildDeps());
+			}
+		}
+		/// <summary>
+		/// Run of a dependency: the source proc's agent copies the intermediate files from the
+		/// source's outputs into the Executables folder that the destination's agent keeps.
+		/// </summary>
 		private void ForwardOutputFiles(){
-			procStatus = "Compiling Source Files";
-			DedipAgentWebServiceProxy dedipAgentService = DedipAgentWebServiceManager.GetDedipAgentWebService(nodeId);
-			IAsyncResult ar1 = dedipAgentService.BeginCompileSourceFiles(procId,
-					new AsyncCallback(CompileSourceFiles_CallBack), dedipAgentService);
+			procStatus = "Forwarding Intermediate Files";
+			Proc sourceProc = AppManager.GetProc(appId, (int)GetParentDeps()[0]);
+			Proc destProc = AppManager.GetProc(appId, (int)GetChildDeps()[0]);
+			DedipAgentWebServiceProxy dedipAgentService = DedipAgentWebServiceManager.GetDedipAgentWebService(sourceProc.NodeId);
+			string destNodePath = DedipAgentWebServiceManager.GetDedipAgentWebService(destProc.NodeId).DataFolder
+					+ "\\" + ownerId + "\\" + appId + "\\Processes\\" + destProc.ProcId + "\\Executables";
+			DataSet intermediateFilesDS = new DataSet();
+			intermediateFilesDS.Tables.Add("IntermediateFiles").Columns.Add("FileName", typeof(string));
+			foreach(string fileName in GetIoDeps())
+				intermediateFilesDS.Tables[0].Rows.Add(new object[]{fileName});
+			IAsyncResult ar1 = dedipAgentService.BeginForwardOutputFiles(sourceProc.ProcId, destNodePath,
+					intermediateFilesDS, new AsyncCallback(ForwardOutputFiles_CallBack), dedipAgentService);
 		}
 		private void ForwardOutputFiles_CallBack(IAsyncResult ar){
+			object[] results = null;
+			string wamexception = "";
+			DedipAgentWebServiceProxy dedipAgentService = (DedipAgentWebServiceProxy)ar.AsyncState;
+			try{
+				results = dedipAgentService.EndForwardOutputFiles(ar);
+			}catch(WebException we){
+				using(NDC.Push(ownerId + " :: " + appId + " :: " + procId)){
+					Global.Logger.Error("", we);
+				}
+				wamexception = we.Message;
+			}
+			App currentApp = AppManager.GetApp(appId);
+			if(wamexception.Equals("") && results == null){
+				UpdateProcAction(ProcActions.COMPLETED);
+				CompleteNormally(currentApp);
+				return;
+			}
+			if(!wamexception.Equals(""))
+				errors.Add(DateTime.UtcNow + "   " + wamexception);
+			else
+				errors.Add(((DateTime)results[0]) + "   " + ((Exception)results[1]).Message);
+			CompleteAbnormally(currentApp);
 		}
 		/// <summary>
 		/// Acts only when no step is pending, so a proc mid-build or mid-output is never suspended.
@@ -793,10 +900,11 @@ namespace WebDedip_vASP{
 			DedipAgentWebServiceProxy dedipAgentService = DedipAgentWebServiceManager.GetDedipAgentWebService(nodeId);
 		}
 		public void Abort(){
-			procStatus = "Aborting";
 			switch(procStatus){
 			case "Running":
 			case "Suspended":
+				statusBeforeAbort = procStatus;
+				procStatus = "Aborting";
 				DedipAgentWebServiceProxy dedipAgentService = DedipAgentWebServiceManager.GetDedipAgentWebService(nodeId);
 				IAsyncResult ar = dedipAgentService.BeginAbortProc(procId,
 					new AsyncCallback(AbortProc_CallBack), dedipAgentService);
@@ -817,9 +925,8 @@ namespace WebDedip_vASP{
 			}
 
 			App currentApp = AppManager.GetApp(appId);
-			// The counter to decrement is chosen from procStatus, which is read when the callback
-			// runs.
-			switch(procStatus){
+			// The counter to decrement is chosen from the status the proc had when it was aborted.
+			switch(statusBeforeAbort){
 			case "Running":
 				currentApp.NumRunningProcs--;
 				break;
@@ -831,29 +938,152 @@ namespace WebDedip_vASP{
 				break;
 			}
 			UpdateProcStatus("Abnormal Completion");
-			currentApp.NumProcsCompletedAbnormally++;
 			if(!wamexception.Equals(""))
 				errors.Add(DateTime.UtcNow + "   " + wamexception);
-			else
+			else if(results != null)
 				errors.Add(((DateTime)results[0]) + "   " + ((Exception)results[1]).Message);
+			lock(currentApp){
+				currentApp.NumProcsCompletedAbnormally++;
+				currentApp.RunChildProcs(GetChildDeps());
+			}
 		}
+		/// <summary>
+		/// A pending proc whose parents did not all complete normally never runs, and neither do
+		/// its children.
+		/// </summary>
 		public void Skip(){
+			App currentApp = AppManager.GetApp(appId);
+			UpdateProcStatus("Skipped");
+			currentApp.NumPendingProcs--;
+			currentApp.NumProcsCompletedAbnormally++;
+			currentApp.RunChildProcs(GetChildDeps());
 		}
 
+		/// <summary>
+		/// Keeps what the agent returned: the compiled files of a build, or the output files of a
+		/// run, and the Output and Errors text, when not empty, as a file each in OutputFiles.data
+		/// and ErrorFiles.data, all with their file rows. The files a previous build or run left
+		/// there go first (a build's also its compiled files).
+		/// </summary>
 		private void SaveProcOutput(bool buildOutput, ProcFilesAndOutput procFilesAndOutput){
+			string cacheFolderPath = Global.DedipServerPath + "\\" + ownerId + "\\"
+					+ appId + "\\Processes\\" + procId;
+			using(SqlConnection dedipDbCon = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["DedipDbCon"])){
+				using(SqlCommand getFiles = new SqlCommand("GetFiles", dedipDbCon)){
+					getFiles.CommandType = CommandType.StoredProcedure;
+					getFiles.Parameters.Add("@id", SqlDbType.Int).Value = procId;
+					getFiles.Parameters.Add("@isProcId", SqlDbType.Bit).Value = true;
+					dedipDbCon.Open();
+					ArrayList oldFileIds = new ArrayList();
+					SqlDataReader reader = getFiles.ExecuteReader();
+					// source, compiled, executable, output and error files
+					for(int i = 0; i < 5; i++, reader.NextResult())
+						while(reader.Read())
+							if(i > 2 || (i == 1 && buildOutput))
+								oldFileIds.Add(reader.GetInt32(0));
+					reader.Close();
+					foreach(int fileId in oldFileIds){
+						using(SqlCommand delFile = new SqlCommand("DelFile", dedipDbCon)){
+							delFile.CommandType = CommandType.StoredProcedure;
+							delFile.Parameters.Add("@fileId", SqlDbType.Int).Value = fileId;
+							delFile.ExecuteNonQuery();
+						}
+					}
+				}
+			}
+			DataSet filesDS = ReadEmptyFileStore(cacheFolderPath + (buildOutput ? "\\CompiledSourceFiles.data" : "\\OutputFiles.data"));
+			DataSet outputDS = buildOutput ? ReadEmptyFileStore(cacheFolderPath + "\\OutputFiles.data") : filesDS;
+			DataSet errorDS = ReadEmptyFileStore(cacheFolderPath + "\\ErrorFiles.data");
+			foreach(DataRow row in procFilesAndOutput.ProcFiles.Rows)
+				SaveFile(filesDS, (string)row["FileName"], "application/octet-stream",
+						buildOutput ? "compiled" : "output", (byte[])row["FileContent"]);
+			string prefix = buildOutput ? "Build" : "Run";
+			if(procFilesAndOutput.Output != null && !procFilesAndOutput.Output.Equals(""))
+				SaveFile(outputDS, prefix + "Output.txt", "text/plain", "output", Encoding.UTF8.GetBytes(procFilesAndOutput.Output));
+			if(procFilesAndOutput.Errors != null && !procFilesAndOutput.Errors.Equals(""))
+				SaveFile(errorDS, prefix + "Errors.txt", "text/plain", "error", Encoding.UTF8.GetBytes(procFilesAndOutput.Errors));
+			filesDS.WriteXml(cacheFolderPath + (buildOutput ? "\\CompiledSourceFiles.data" : "\\OutputFiles.data"), XmlWriteMode.WriteSchema);
+			outputDS.WriteXml(cacheFolderPath + "\\OutputFiles.data", XmlWriteMode.WriteSchema);
+			errorDS.WriteXml(cacheFolderPath + "\\ErrorFiles.data", XmlWriteMode.WriteSchema);
+		}
+		private static DataSet ReadEmptyFileStore(string dataFilePath){
+			DataSet ds = new DataSet();
+			ds.ReadXml(dataFilePath, XmlReadMode.ReadSchema);
+			ds.Tables[0].Clear();
+			return ds;
+		}
+		/// <summary>
+		/// Adds the file's row to the database (InsertFile) and its content to the file store.
+		/// </summary>
+		private void SaveFile(DataSet ds, string fileName, string contentType, string fileType, byte[] fileContent){
+			using(SqlConnection dedipDbCon = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["DedipDbCon"])){
+				using(SqlCommand insertFile = new SqlCommand("InsertFile", dedipDbCon)){
+					insertFile.CommandType = CommandType.StoredProcedure;
+					insertFile.Parameters.Add("@id", SqlDbType.Int).Value = procId;
+					insertFile.Parameters.Add("@fileName", SqlDbType.VarChar, 50).Value = fileName;
+					insertFile.Parameters.Add("@contentType", SqlDbType.VarChar, 30).Value = contentType;
+					insertFile.Parameters.Add("@fileType", SqlDbType.VarChar, 10).Value = fileType;
+					insertFile.Parameters.Add("@fileSize", SqlDbType.Int).Value = fileContent.Length;
+					insertFile.Parameters.Add("@insertedFileId", SqlDbType.Int).Direction = ParameterDirection.Output;
+					dedipDbCon.Open();
+					insertFile.ExecuteNonQuery();
+					int fileId = (int)insertFile.Parameters["@insertedFileId"].Value;
+					if(fileId != -1)
+						ds.Tables[0].Rows.Add(new object[]{fileId, fileContent});
+				}
+			}
 		}
 
+		/// <summary>
+		/// The procs just before this one in the app's graph: for a proc, the dependencies ("FT")
+		/// that feed it; for a dependency, its source proc.
+		/// </summary>
         public ArrayList GetParentDeps() {
-            return new ArrayList();
+			if(parentDeps == null)
+				LoadDeps();
+            return parentDeps;
         }
+		/// <summary>
+		/// The procs just after this one: for a proc, the dependencies it feeds; for a dependency,
+		/// its destination proc.
+		/// </summary>
 		public ArrayList GetChildDeps(){
-			return new ArrayList();
+			if(childDeps == null)
+				LoadDeps();
+			return childDeps;
 		}
+		/// <summary>
+		/// For a dependency, the names of the intermediate files it carries.
+		/// </summary>
 		public ArrayList GetIoDeps() {
-			return new ArrayList();
+			if(ioDeps == null)
+				LoadDeps();
+			return ioDeps;
 		}
 		public ArrayList GetChosenInputFiles() {
-			return new ArrayList();
+			return chosenInputFiles;
+		}
+		private void LoadDeps(){
+			parentDeps = new ArrayList();
+			childDeps = new ArrayList();
+			ioDeps = new ArrayList();
+			using(SqlConnection dedipDbCon = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["DedipDbCon"])){
+				using(SqlCommand getProcDeps = new SqlCommand("GetProcDeps", dedipDbCon)){
+					getProcDeps.CommandType = CommandType.StoredProcedure;
+					getProcDeps.Parameters.Add("@procId", SqlDbType.Int).Value = procId;
+					dedipDbCon.Open();
+					SqlDataReader reader = getProcDeps.ExecuteReader(CommandBehavior.CloseConnection);
+					while(reader.Read())
+						parentDeps.Add(reader.GetInt32(0));
+					reader.NextResult();
+					while(reader.Read())
+						childDeps.Add(reader.GetInt32(0));
+					reader.NextResult();
+					while(reader.Read())
+						ioDeps.Add(reader.GetString(0));
+					reader.Close();
+				}
+			}
 		}
 
 
