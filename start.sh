@@ -40,6 +40,9 @@ if ! mysql -e "USE dedip" 2>/dev/null; then
 	mysql dedip < "$ROOT/002_WebDedipvASP/db/schema.sql"
 fi
 mysql dedip < "$ROOT/002_WebDedipvASP/db/procedures.sql"
+# Where agent 1 keeps this server's apps (its Global: Path\Data\DedipAgents\ + its web root, then the server's address)
+AGENT1_FOLDER="$WEBDEDIP_DATA/Data/DedipAgents$ROOT/001_WebDedipvASP/src/127.0.0.1"
+mysql dedip -e "SET @f = FROM_BASE64('$(printf %s "$AGENT1_FOLDER" | base64 -w0)'); PREPARE s FROM 'UPDATE agents SET data_folder = ? WHERE id = 1'; EXECUTE s USING @f;"
 
 # SQL Server stand-in
 nohup dotnet "$ROOT/stubs/TdsServer/bin/Release/net10.0/TdsServer.dll" >"$RUN/tds.log" 2>&1 &

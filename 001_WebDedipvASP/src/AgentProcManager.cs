@@ -150,7 +150,7 @@ namespace WebDedip_vASP {
         public static void TransferProcFiles(string serverHostAddress, int ownerId, int appId, int procId, bool procInteractive, DataSet ds)
         {
             AgentProc processFiles = new AgentProc(ownerId, appId, procId, procInteractive, serverHostAddress);
-            agentProcs.Add(serverHostAddress + "_" + procId, processFiles);
+            agentProcs[serverHostAddress + "_" + procId] = processFiles;
 
             processFiles.TransferProcFiles(false, ds);
         }
