@@ -196,11 +196,17 @@ namespace WebDedip_vASP {
 
                 this.startTime = DateTime.UtcNow;
                 this.proc = Process.Start(startInfo);
+                // Output and errors go to their files as they arrive, so they can be read while the process runs.
+                this.proc.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e) { this.AppendProcOutput("Output", e.Data); };
+                this.proc.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs e) { this.AppendProcOutput("Errors", e.Data); };
+                this.proc.BeginOutputReadLine();
+                this.proc.BeginErrorReadLine();
                 this.proc.WaitForExit(Convert.ToInt32(ConfigurationSettings.AppSettings.Get("execTimeOut")));
                 this.endTime = DateTime.UtcNow;
 
-                this.UpdateProcOutput("Output", proc.StandardOutput.ReadToEnd());
-                this.UpdateProcOutput("Errors", proc.StandardError.ReadToEnd());
+                // Once the process has exited, waits for the rest of its output.
+                if (this.proc.HasExited)
+                    this.proc.WaitForExit();
 
                 if (!this.proc.HasExited)
                 {
@@ -343,6 +349,23 @@ namespace WebDedip_vASP {
         }
 
         /// <summary>
+        /// Appends a line the running process wrote, on the reader's thread, where an exception would end the host.
+        /// </summary>
+        private void AppendProcOutput(String fileName, String line)
+        {
+            try
+            {
+                if (line != null)
+                    this.UpdateProcOutput(fileName, line + Environment.NewLine);
+            }
+            catch (Exception e)
+            {
+                using (log4net.NDC.Push(this.ndcContext))
+                    Global.Logger.Error("", e);
+            }
+        }
+
+        /// <summary>
         /// Transfers the specified input or source files to the Agent as indicated and stores them in the appropriate structure.
         /// </summary>
         /// <param name="inputFiles">Indicates whether the set of files corresponds to input files.</param>
@@ -419,7 +442,7 @@ namespace WebDedip_vASP {
         private static String CombineInside(String baseDir, String fileName)
         {
             String filePath = baseDir + @"\" + fileName;
-            String fullBase = Path.GetFullPath(baseDir).TrimEnd('\\') + @"\";
+            String fullBase = Path.GetFullPath(baseDir + @"\");
             String fullPath = Path.GetFullPath(filePath);
             if (fullPath.Length <= fullBase.Length || String.Compare(fullPath, 0, fullBase, 0, fullBase.Length, true, CultureInfo.InvariantCulture) != 0)
                 throw new ArgumentException("File name '" + fileName + "' resolves outside of the target directory.");

@@ -2,6 +2,7 @@ namespace WebDedip_vASP {
     using System;
     using System.Collections;
     using System.Collections.Specialized;
+    using System.Configuration;
     using System.Data;
     using System.Threading;
     using System.Web.Services;
@@ -15,6 +16,7 @@ namespace WebDedip_vASP {
         private static readonly AgentProcManager instance = new AgentProcManager();
         private static HybridDictionary agentProcs;
         private static HybridDictionary userInputRequests_Watchers;
+        private static HybridDictionary userInputRequests_InTransfer;
 
         static AgentProcManager()
         {
@@ -24,6 +26,7 @@ namespace WebDedip_vASP {
         {
             agentProcs = new HybridDictionary();
             userInputRequests_Watchers = new HybridDictionary();
+            userInputRequests_InTransfer = new HybridDictionary();
         }
 
         public static AgentProcManager GetInstance()
@@ -58,14 +61,14 @@ namespace WebDedip_vASP {
                 agentProc.ResetDir("Temp");
             if (agentProc.Interactive)
             {
+                // The file is not created here: AgentProc.RunProc resets a Temp folder that holds files, and that would leave the watcher without its folder.
                 string userInputRequestFilePath = agentProc.ProcDirPath + @"\Temp\" + @"InputRequest" + procId + ".xml";
-                if (!File.Exists(userInputRequestFilePath))
-                    File.Create(userInputRequestFilePath).Close();
                 FileSystemWatcher fsw = new FileSystemWatcher(Path.GetDirectoryName(userInputRequestFilePath), Path.GetFileName(userInputRequestFilePath));
                 // Size to buffer external process user input requests.
                 fsw.InternalBufferSize = 4;
                 // Watch for notifications to the last write time of the file. The last write time should be updated with external process and the file has content written to it.
                 fsw.NotifyFilter = NotifyFilters.LastWrite;
+                fsw.Changed += delegate(object sender, FileSystemEventArgs e) { OnUserInputRequest(agentProc, key, e.FullPath); };
                 fsw.EnableRaisingEvents = true;
                 userInputRequests_Watchers.Add(key, fsw);
             }
@@ -93,18 +96,52 @@ namespace WebDedip_vASP {
             return GetProcFilesAndOutput(agentProc, false);
         }
 
+        /// <summary>
+        /// Sends the input request the process wrote to DedipServer (on a thread of its own, as the call waits for the user) and writes the
+        /// values that come back beside it, in InputValues<procId>.xml, where the process waits for them; no values (timeout, ignore, abort
+        /// or error) write an empty file. An emptied request file, or a change while its request is being answered, is passed over.
+        /// </summary>
+        private static void OnUserInputRequest(AgentProc agentProc, string key, string userInputRequestFilePath)
+        {
+            lock (userInputRequests_InTransfer)
+            {
+                if (userInputRequests_InTransfer.Contains(key) || new FileInfo(userInputRequestFilePath).Length == 0)
+                    return;
+                userInputRequests_InTransfer.Add(key, null);
+            }
+            new Thread(delegate()
+            {
+                byte[] inputValuesContent = null;
+                using (NDC.Push(agentProc.NdcContext))
+                {
+                    try
+                    {
+                        int timeout = Convert.ToInt32(ConfigurationSettings.AppSettings.Get("inputRequestTimeOut"));
+                        DedipServerWebServiceProxy dsWebSvcProxy = new DedipServerWebServiceProxy(agentProc.ServerHostAddress);
+                        dsWebSvcProxy.Timeout = timeout + Convert.ToInt32(ConfigurationSettings.AppSettings.Get("generalTimeOut"));
+                        inputValuesContent = dsWebSvcProxy.TransferInputRequest(DateTime.UtcNow.AddMilliseconds(timeout), agentProc.AppId, agentProc.ProcId, File.ReadAllBytes(userInputRequestFilePath));
+                    }
+                    catch (Exception e)
+                    {
+                        Global.Logger.Error("Transfer of the input request to DedipServer failed.", e);
+                    }
+                    lock (userInputRequests_InTransfer)
+                        userInputRequests_InTransfer.Remove(key);
+                    File.WriteAllBytes(Path.GetDirectoryName(userInputRequestFilePath) + @"\InputValues" + agentProc.ProcId + ".xml", inputValuesContent == null ? new byte[0] : inputValuesContent);
+                }
+            }).Start();
+        }
+
         public static object[] GetProcOutput(string serverHostAddress, int procId, bool getProcErrors)
         {
             object[] retVal = new object[1];
             AgentProc agentProc = GetAgentProc(serverHostAddress, procId);
             if (getProcErrors)
             {
-                agentProc.UpdateProcOutput("Errors", (agentProc.Proc == null || agentProc.Proc.HasExited) ? "" : agentProc.Proc.StandardError.ReadToEnd());
                 retVal[0] = agentProc.GetProcOutput("Errors");
             }
             else
             {
-                agentProc.UpdateProcOutput("Output", (agentProc.Proc == null || agentProc.Proc.HasExited) ? "" : agentProc.Proc.StandardOutput.ReadToEnd());
                 retVal[0] = agentProc.GetProcOutput("Output");
             }
             return retVal;
@@ -119,9 +156,7 @@ namespace WebDedip_vASP {
         private static ProcFilesAndOutput GetProcFilesAndOutput(AgentProc agentProc, Boolean buildOutput)
         {
             ProcFilesAndOutput result = new ProcFilesAndOutput();
-            agentProc.UpdateProcOutput("Output", (agentProc.Proc == null || agentProc.Proc.HasExited) ? "" : agentProc.Proc.StandardOutput.ReadToEnd());
             result.Output = agentProc.GetProcOutput("Output");
-            agentProc.UpdateProcOutput("Errors", (agentProc.Proc == null || agentProc.Proc.HasExited) ? "" : agentProc.Proc.StandardError.ReadToEnd());
             result.Errors = agentProc.GetProcOutput("Errors");
             if (buildOutput)
                 result.ProcFiles = agentProc.GetProcFiles("CompiledFiles", "CompiledSourceCode");

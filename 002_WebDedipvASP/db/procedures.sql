@@ -1,4 +1,4 @@
--- WebDedip stored procedures (MariaDB), one per procedure the C# code calls, plus DelFile.
+-- WebDedip stored procedures (MariaDB), one per procedure the C# code calls.
 -- Load after schema.sql: mysql dedip < procedures.sql (reloadable).
 -- Bit parameters a caller may leave out arrive as NULL and count as false.
 -- Result-set columns are typed for the callers' getters: INT for GetInt32,
@@ -354,13 +354,17 @@ END//
 
 -- ===== dependencies =====
 
--- RS1 non-FT procs of the app at row (id, name); RS2 (source id, dest id, dest name) for every
--- source in that row and every non-FT proc at row+2 the source does not feed yet.
+-- RS1 non-FT procs of the app at row (id, name) that can still feed a proc at row+2 (empty: no
+-- dependency possible); RS2 (source id, dest id, dest name) for every source in that row and
+-- every non-FT proc at row+2 the source does not feed yet.
 DROP PROCEDURE IF EXISTS GetPossibleDeps//
 CREATE PROCEDURE GetPossibleDeps(IN appId INT, IN `row` SMALLINT)
 BEGIN
-  SELECT id, proc_name FROM procs
-   WHERE app_id = appId AND row_num = `row` AND proc_name <> 'FT' ORDER BY col_num;
+  SELECT s.id, s.proc_name FROM procs s
+   WHERE s.app_id = appId AND s.row_num = `row` AND s.proc_name <> 'FT'
+     AND EXISTS (SELECT 1 FROM procs d WHERE d.app_id = appId AND d.row_num = `row` + 2 AND d.proc_name <> 'FT'
+                 AND NOT EXISTS (SELECT 1 FROM procs f WHERE f.proc_name = 'FT' AND f.source_proc_id = s.id AND f.dest_proc_id = d.id))
+   ORDER BY s.col_num;
   SELECT s.id AS source_proc_id, d.id AS dest_proc_id, d.proc_name AS dest_proc_name
     FROM procs s JOIN procs d ON d.app_id = s.app_id
    WHERE s.app_id = appId AND s.row_num = `row` AND s.proc_name <> 'FT'
@@ -491,7 +495,7 @@ BEGIN
   END IF;
 END//
 
--- Not called by the code yet: deletes one file row (and any choice of it as an input file).
+-- DedipFileManager.DeleteFile: deletes one file row (and any choice of it as an input file).
 DROP PROCEDURE IF EXISTS DelFile//
 CREATE PROCEDURE DelFile(IN fileId INT)
 BEGIN

@@ -79,6 +79,11 @@ namespace WebDedip_vASP
 			get{ return appErrors; }
 		}
 
+		public ICollection AppProcs
+		{
+			get{ return appProcs.Values; }
+		}
+
 		public int Counter 
 		{
 			get{return counter;}
@@ -167,13 +172,15 @@ namespace WebDedip_vASP
 		public int NumSuspendedProcs
 		{
 			get{ return numSuspendedProcs;}
-			// Reaching zero reports "Resumed" unless an abort is under way, so "Aborting" is not
-			// overwritten. This status is held in memory only.
+			// Reaching zero reports "Running" again, and none left running "Suspended", unless an
+			// abort is under way, so "Aborting" is not overwritten. This status is held in memory only.
 			set
 			{
 				numSuspendedProcs = value;
 				if(numSuspendedProcs == 0 && !appStatus.Equals("Aborting"))
-					appStatus = "Resumed";
+					appStatus = "Running";
+				else if(numRunningProcs == 0 && !appStatus.Equals("Aborting"))
+					appStatus = "Suspended";
 			}
 		}
 

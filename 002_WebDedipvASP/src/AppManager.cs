@@ -126,6 +126,16 @@ namespace WebDedip_vASP
 			}
 		}
 
+		//Called from the operator console. The owner's apps that build or run, and those done while the owner is logged in.
+		public static ArrayList GetOwnerApps(int owner)
+		{
+			ArrayList apps = new ArrayList();
+			foreach(DictionaryEntry a in activeApps)
+				if(((App) a.Value).OwnerId == owner)
+					apps.Add(a.Value);
+			return apps;
+		}
+
 		//Called from the Get handler in asp file 
 		public static App GetApp(int appId)
 		{			

@@ -1,3 +1,8 @@
+using System;
+using System.Configuration;
+using System.Data;
+using System.Data.SqlClient;
+
 namespace WebDedip_vASP
 {
 	public sealed class DedipFileManager
@@ -15,14 +20,58 @@ namespace WebDedip_vASP
 			return true;
 		}
 
-		public static void DownloadFile()
+		/// <summary>
+		/// The content of file fileId, read from its data file dsName (e.g. InputFiles.data), or null
+		/// when that data file does not hold it.
+		/// </summary>
+		public static byte[] DownloadFile(int ownerId, int appId, int procId, string dsName, int fileId)
 		{
-            
+			DataSet ds = new DataSet();
+			ds.ReadXml(GetDataFilePath(ownerId, appId, procId, dsName), XmlReadMode.ReadSchema);
+			DataRow[] rows = ds.Tables[0].Select("File_Id = " + fileId);
+			return (rows.Length == 0) ? null : (byte[]) rows[0]["FileContent"];
 		}
 
-		public static void DeleteFile()
+		/// <summary>
+		/// Removes file fileId from the database and from its data file dsName. False when that data
+		/// file does not hold it (then nothing is removed).
+		/// </summary>
+		public static bool DeleteFile(int ownerId, int appId, int procId, string dsName, int fileId)
 		{
-			
+			string pathFile = GetDataFilePath(ownerId, appId, procId, dsName);
+			DataSet ds = new DataSet();
+			ds.ReadXml(pathFile, XmlReadMode.ReadSchema);
+			DataRow[] rows = ds.Tables[0].Select("File_Id = " + fileId);
+			if (rows.Length == 0)
+				return false;
+
+			using (SqlConnection con = new SqlConnection(ConfigurationSettings.AppSettings["DedipDbCon"]))
+			{
+				using (SqlCommand cmd = new SqlCommand("DelFile", con))
+				{
+					cmd.CommandType = CommandType.StoredProcedure;
+
+					cmd.Parameters.Add("@fileId", SqlDbType.Int).Value = fileId;
+
+					con.Open();
+					cmd.ExecuteNonQuery();
+				}
+			}
+
+			rows[0].Delete();
+			ds.Tables[0].AcceptChanges();
+			ds.WriteXml(pathFile, XmlWriteMode.WriteSchema);
+			return true;
+		}
+
+		// An app's own (input) files are in its folder (procId -1), a proc's in its Processes folder
+		private static string GetDataFilePath(int ownerId, int appId, int procId, string dsName)
+		{
+			if (dsName == null || !dsName.EndsWith(".data") || dsName.IndexOfAny(new char[] { '\\', '/' }) != -1)
+				throw new ArgumentException("Invalid data file: " + dsName);
+
+			return Global.DedipServerPath + "\\" + ownerId + "\\" + appId +
+				((procId == -1) ? "" : "\\Processes\\" + procId) + "\\" + dsName;
 		}
 	}
 }

@@ -62,7 +62,7 @@ namespace WebDedip_vASP
 		[WebMethod]
 		public byte[] TransferInputRequest( DateTime timeoutDate, int appId, int procId, byte[] inputRequestContent )
 		{
-			// Get wait object (timeout will be initialized in client)
+			// Get wait object (its timeout is set by the client's timeout date)
 			byte[] inputValuesContent = null;
 			Proc proc = AppManager.GetProc( appId , procId );
 			string procPath = Global.DedipServerPath + "\\" + proc.OwnerId + "\\" + appId + "\\Processes\\" + procId;
@@ -75,13 +75,13 @@ namespace WebDedip_vASP
 			fs = null;
 			
 			// 'Arm' input values file watcher
-			File.Create( procIVPath );
-			System.IO.FileSystemWatcher fsw = new System.IO.FileSystemWatcher( procIVPath );
+			File.Create( procIVPath ).Close();
+			System.IO.FileSystemWatcher fsw = new System.IO.FileSystemWatcher( procPath, "InputValues.xml" );
 			fsw.InternalBufferSize = 4;
 			fsw.NotifyFilter = System.IO.NotifyFilters.LastWrite;
 			fsw.Changed += new System.IO.FileSystemEventHandler(OnIVChanged);
 			
-			int timeout = 0;
+			int timeout = (int) ( timeoutDate.ToUniversalTime() - DateTime.UtcNow ).TotalMilliseconds;
 
 			if( timeout > 0 )
 			{
@@ -89,14 +89,14 @@ namespace WebDedip_vASP
 				fsw.EnableRaisingEvents = true;
 				
 				// Notify clients of input request
-				proc.IR_TimeoutDate = timeoutDate;
+				proc.IR_TimeoutDate = timeoutDate.ToUniversalTime();
 				proc.InputRequest = true;
 				
 				bool fileChanged = manualEvent.WaitOne( timeout , false );
 				
 				fsw.EnableRaisingEvents = false;
 				
-				if( fileChanged )
+				if( !fileChanged )
 				{
 					// Clean files
 					proc.InputRequest = false;
@@ -109,6 +109,7 @@ namespace WebDedip_vASP
 				{
 					// return input values content
 					fs = File.OpenRead( procIVPath );
+					inputValuesContent = new byte[ fs.Length ];
 					fs.Read( inputValuesContent , 0 , ( int ) fs.Length );
 					fs.Close();
 					fs = null;

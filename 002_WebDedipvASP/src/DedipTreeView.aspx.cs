@@ -88,10 +88,10 @@ namespace WebDedip_vASP {
 				SqlDataReader reader = cmd.ExecuteReader( CommandBehavior.CloseConnection | CommandBehavior.SingleResult );
 				while( reader.Read() ) {
 					navigateUrl = "javascript: dedipAppPopUp('" + ( ( ownerId == ( int ) Session[ "userId" ] ) ? "edit" : "view" ) + "','" +
-						ownerId + "','" + reader.GetInt32( 1 ) + "','" + reader.GetString( 0 ) + "','" +
+						ownerId + "','" + reader.GetInt32( 1 ) + "','" + HttpUtility.JavaScriptStringEncode( reader.GetString( 0 ) ) + "','" +
 						reader.GetBoolean( 2 ) + "','" + reader.GetValue( 3 ).ToString() + "');";
 
-					app_xml.Append( @"<TREENODE TEXT=""" + reader.GetString( 0 ) + @""" NAVIGATEURL=""" + navigateUrl + @""" ImageUrl=""images/app1.gif"" SelectedImageUrl=""images/app1.gif"" NODEDATA=""-1"" />" + Environment.NewLine );
+					app_xml.Append( @"<TREENODE TEXT=""" + System.Security.SecurityElement.Escape( reader.GetString( 0 ) ) + @""" NAVIGATEURL=""" + System.Security.SecurityElement.Escape( navigateUrl ) + @""" ImageUrl=""images/app1.gif"" SelectedImageUrl=""images/app1.gif"" NODEDATA=""-1"" />" + Environment.NewLine );
 				}
 				reader.Close();
 			} finally {

@@ -58,7 +58,10 @@ namespace WebDedip_vASP {
 			}
 			else {
 				ds = ( DataSet ) ViewState[ "ds" ];
+				string destProcId = destPDL.SelectedValue;
 				UpdateDestProcs();
+				if( destPDL.Items.FindByValue( destProcId ) != null )
+					destPDL.SelectedValue = destProcId;
 			}
 		}
 
@@ -105,7 +108,7 @@ namespace WebDedip_vASP {
 
 					conn.Open();
 
-					SqlDataReader reader = cmd.ExecuteReader( CommandBehavior.SingleResult );
+					SqlDataReader reader = cmd.ExecuteReader();
 
 					if( reader.HasRows ) {
 

@@ -28,7 +28,7 @@ namespace WebDedip_vASP
 			// On first pass...
 			if (!Page.IsPostBack)
 			{
-					
+				GetOutput();
 			}
 		}
 		#endregion
@@ -48,6 +48,7 @@ namespace WebDedip_vASP
 				if ( !result.IsCompleted ) 
 				{
 					((System.Web.Services.Protocols.WebClientAsyncResult) result).Abort();
+					this.result.InnerText = "The agent did not answer in time.";
 				} 
 				else 
 				{
@@ -55,6 +56,8 @@ namespace WebDedip_vASP
 				
 					if (response.Length == 1)
 						output.Text = (string)response[0];
+					else
+						this.result.InnerText = ((Exception)response[1]).Message;
 				}
 			} 
 			catch (System.Net.WebException e) 

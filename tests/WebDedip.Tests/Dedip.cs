@@ -57,15 +57,39 @@ namespace WebDedip.Tests
 		public byte[] GetBytes(string url) => http.GetByteArrayAsync(Resolve(url)).Result;
 
 		/// <summary>Posts the page's form back with its fields, the given values, and a clicked button
-		/// (a name) or __EVENTTARGET (a name starting with "target:").</summary>
+		/// (a name) or __EVENTTARGET (a name starting with "target:"); a null value leaves a field out.</summary>
 		public string Post(string button, params (string name, string value)[] values)
 		{
 			var fields = Fields(Html);
-			foreach (var v in values) fields[v.name] = v.value;
+			foreach (var v in values) if (v.value == null) fields.Remove(v.name); else fields[v.name] = v.value;
 			if (button != null && button.StartsWith("target:")) { fields["__EVENTTARGET"] = button.Substring(7); fields["__EVENTARGUMENT"] = ""; }
 			else if (button != null) fields[button] = "x";
 			var action = Regex.Match(Html, "<form[^>]*action=\"([^\"]*)\"", RegexOptions.IgnoreCase).Groups[1].Value;
 			var resp = http.PostAsync(new Uri(new Uri(Url), WebUtility.HtmlDecode(action)), new FormUrlEncodedContent(fields)).Result;
+			Url = resp.RequestMessage.RequestUri.ToString();
+			Html = resp.Content.ReadAsStringAsync().Result;
+			return Html;
+		}
+
+		/// <summary>Posts the page's form as multipart/form-data, as a browser does with file inputs:
+		/// its fields (with the given values), the clicked button, and the files (a field, a file name, the content).</summary>
+		public string PostFiles(string button, (string name, string value)[] values, params (string field, string fileName, byte[] content)[] files)
+		{
+			var fields = Fields(Html);
+			foreach (var v in values) fields[v.name] = v.value;
+			fields[button] = "x";
+			var form = new MultipartFormDataContent();
+			foreach (var f in fields) form.Add(new StringContent(f.Value), f.Key);
+			// every file input goes, an empty one without a file, as a browser sends them
+			foreach (Match m in Regex.Matches(Html, "<input type=\"file\" name=\"([^\"]*)\""))
+			{
+				var f = Array.Find(files, x => x.field == m.Groups[1].Value);
+				var file = new ByteArrayContent(f.content ?? new byte[0]);
+				file.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
+				form.Add(file, m.Groups[1].Value, f.fileName ?? "\"\"");
+			}
+			var action = Regex.Match(Html, "<form[^>]*action=\"([^\"]*)\"", RegexOptions.IgnoreCase).Groups[1].Value;
+			var resp = http.PostAsync(new Uri(new Uri(Url), WebUtility.HtmlDecode(action)), form).Result;
 			Url = resp.RequestMessage.RequestUri.ToString();
 			Html = resp.Content.ReadAsStringAsync().Result;
 			return Html;

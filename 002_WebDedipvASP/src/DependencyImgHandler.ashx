@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="WebDedip_vASP.DependencyImgHandler" %>
