@@ -26,5 +26,38 @@ namespace WebDedip.Tests
 			Assert.Equal("first line\n", s.Download(p1, "P1", "output", "out.txt"));
 			Assert.Equal("first line\n", s.Download(p2, "P2", "output", "result.txt"));
 		}
+
+		[Fact]
+		public void FailingBuildEndsAbnormalWithTheExitCodeInTheErrors()
+		{
+			using var b = Browser.LogIn("alice", "alice1");
+			using var s = new Scenario(b);
+			s.AddProc("P1", 0, "echo failing; exit 3", "echo run");
+
+			s.Click("Build App");
+			s.WaitForStatus("Abnormal Build");
+			var console = s.ConsoleProcs();
+			Assert.Matches(">P1</td><td>Abnormal Build</td>", console);
+			Assert.Contains("Source code compilation process on Agent ended with an exitcode of 3", console);
+		}
+
+		[Fact]
+		public void FailingRunEndsAbnormalAndItsChildNeverRuns()
+		{
+			using var b = Browser.LogIn("alice", "alice1");
+			using var s = new Scenario(b);
+			s.AddProc("P1", 0, null, "echo out > ../Output/out.txt; exit 2");
+			s.AddProc("P2", 2, null, "echo never");
+			s.AddDependency("P1", "P2", "out.txt");
+			s.Click("Build App");
+			s.WaitForStatus("Normal Build");
+
+			s.Click("Run App");
+			s.WaitForStatus("Abnormal Completion");
+			var console = s.ConsoleProcs();
+			Assert.Matches(">P1</td><td>Abnormal Completion</td>", console);
+			Assert.Matches(">P2</td><td>Skipped</td>", console);
+			Assert.Contains("Run process on Agent ended with an exitcode of 2", console);
+		}
 	}
 }

@@ -91,6 +91,14 @@ namespace WebDedip.Tests
 
 		public string Console() => B.Get("OprConsole.aspx");
 
+		/// <summary>Chooses the application in the console (its Processes link), so that its
+		/// processes and its alerts show; returns the page.</summary>
+		public string ConsoleProcs(string command = "Processes")
+		{
+			var row = Regex.Match(Console(), "<tr[^>]*>\\s*<td>" + Name + "</td>.*?</tr>", RegexOptions.Singleline).Value;
+			return B.Post("target:" + Regex.Match(row, "__doPostBack\\(&#39;([^&]*)&#39;,&#39;&#39;\\)\">" + command + "<").Groups[1].Value);
+		}
+
 		/// <summary>The content of a process's file, through the Dnld link of its files page.</summary>
 		public string Download(string procId, string procName, string typeFiles, string fileName)
 		{
