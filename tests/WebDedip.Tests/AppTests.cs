@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -46,24 +43,11 @@ namespace WebDedip.Tests
 			b.Post("deleteBtn");
 		}
 
-		/// <summary>Posts UploadFiles.aspx as a browser does: its fields, the button, and all five file inputs (unused ones empty).</summary>
-		static string Upload(Browser b, string ownerId, string appId, string name, params (string fileName, byte[] content)[] files)
+		/// <summary>Uploads input files in UploadFiles.aspx; each file names its file input (file0 to file4).</summary>
+		static string Upload(Browser b, string ownerId, string appId, string name, params (string field, string fileName, byte[] content)[] files)
 		{
 			b.Get("UploadFiles.aspx?typeFiles=input&ownerId=" + ownerId + "&appId=" + appId + "&procId=-1&appName=" + name + "&procName=");
-			var form = new MultipartFormDataContent();
-			foreach (var f in Browser.Fields(b.Html))
-				form.Add(new StringContent(f.Value), f.Key);
-			form.Add(new StringContent("Upload"), "uploadBtn");
-			for (int i = 0; i < 5; i++)
-			{
-				var file = new ByteArrayContent(i < files.Length ? files[i].content : new byte[0]);
-				file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-				file.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"file" + i + "\"", FileName = "\"" + (i < files.Length ? files[i].fileName : "") + "\"" };
-				form.Add(file);
-			}
-			// Browser keeps its session's client to itself
-			var http = (HttpClient)typeof(Browser).GetField("http", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(b);
-			return http.PostAsync(b.Url, form).Result.Content.ReadAsStringAsync().Result;
+			return b.PostFiles("uploadBtn", new (string, string)[0], files);
 		}
 
 		static string DownloadLink(string filesHtml, string fileName) =>
@@ -105,8 +89,8 @@ namespace WebDedip.Tests
 			var two = new byte[2560];
 			new Random().NextBytes(one);
 			new Random().NextBytes(two);
-			Assert.Contains("File <b>b.bin</b> uploaded successfully.", Upload(b, owner, appId, name, ("a.txt", one), ("b.bin", two)));
-			Assert.Contains("already exists", Upload(b, owner, appId, name, ("a.txt", one)));
+			Assert.Contains("File <b>b.bin</b> uploaded successfully.", Upload(b, owner, appId, name, ("file0", "a.txt", one), ("file1", "b.bin", two)));
+			Assert.Contains("already exists", Upload(b, owner, appId, name, ("file0", "a.txt", one)));
 			var files = b.Get(FilesUrl(owner, appId, name));
 			Assert.Matches("a.txt.*?1.5 KB", files);
 			Assert.Matches("b.bin.*?2.5 KB", files);
@@ -123,7 +107,7 @@ namespace WebDedip.Tests
 			string name = NewName(), owner = UserId(b);
 			Create(b, name);
 			string appId = AppId(b, owner, name);
-			Upload(b, owner, appId, name, ("a.txt", new byte[] { 1 }), ("b.txt", new byte[] { 2 }));
+			Upload(b, owner, appId, name, ("file0", "a.txt", new byte[] { 1 }), ("file1", "b.txt", new byte[] { 2 }));
 			var files = b.Get(FilesUrl(owner, appId, name));
 			var del = WebUtility.HtmlDecode(Regex.Match(files, "href=\"(DedipFileRequestHandler.ashx\\?[^\"]*action=delete&fileName=a.txt)\"").Groups[1].Value);
 			var download = DownloadLink(files, "a.txt");

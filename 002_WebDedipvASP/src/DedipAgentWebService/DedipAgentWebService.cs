@@ -27,7 +27,7 @@ namespace WebDedip_vASP.DedipAgentWebService {
 
         /// <remarks/>
         public System.IAsyncResult BeginTransferInputFiles(int ownerId, int appId, System.Data.DataSet ds, System.AsyncCallback callback, object asyncState) {
-            return this.BeginInvoke("TransferInputFiles", new object[] {ownerId, appId, ds}, callback, asyncState);
+            return this.BeginInvoke("TransferInputFiles", new object[] {ownerId, appId, ds}, Guard(callback), asyncState);
         }
 
         /// <remarks/>
@@ -45,7 +45,7 @@ namespace WebDedip_vASP.DedipAgentWebService {
 
         /// <remarks/>
         public System.IAsyncResult BeginTransferProcFiles(int ownerId, int appId, int procId, System.Data.DataSet ds, bool procInteractive, System.AsyncCallback callback, object asyncState) {
-            return this.BeginInvoke("TransferProcFiles", new object[] {ownerId, appId, procId, ds, procInteractive}, callback, asyncState);
+            return this.BeginInvoke("TransferProcFiles", new object[] {ownerId, appId, procId, ds, procInteractive}, Guard(callback), asyncState);
         }
 
         /// <remarks/>
@@ -65,7 +65,7 @@ namespace WebDedip_vASP.DedipAgentWebService {
 
         /// <remarks/>
         public System.IAsyncResult BeginCompileSourceFiles(int procId, System.AsyncCallback callback, object asyncState) {
-            return this.BeginInvoke("CompileSourceFiles", new object[] {procId}, callback, asyncState);
+            return this.BeginInvoke("CompileSourceFiles", new object[] {procId}, Guard(callback), asyncState);
         }
 
         /// <remarks/>
@@ -85,7 +85,7 @@ namespace WebDedip_vASP.DedipAgentWebService {
 
         /// <remarks/>
         public System.IAsyncResult BeginRunProc(int procId, bool forwardOutputFiles, System.AsyncCallback callback, object asyncState) {
-            return this.BeginInvoke("RunProc", new object[] {procId, forwardOutputFiles}, callback, asyncState);
+            return this.BeginInvoke("RunProc", new object[] {procId, forwardOutputFiles}, Guard(callback), asyncState);
         }
 
         /// <remarks/>
@@ -103,7 +103,7 @@ namespace WebDedip_vASP.DedipAgentWebService {
 
         /// <remarks/>
         public System.IAsyncResult BeginForwardOutputFiles(int procId, string destNodePath, System.Data.DataSet intermediateFilesDS, System.AsyncCallback callback, object asyncState) {
-            return this.BeginInvoke("ForwardOutputFiles", new object[] {procId, destNodePath, intermediateFilesDS}, callback, asyncState);
+            return this.BeginInvoke("ForwardOutputFiles", new object[] {procId, destNodePath, intermediateFilesDS}, Guard(callback), asyncState);
         }
 
         /// <remarks/>
@@ -121,7 +121,7 @@ namespace WebDedip_vASP.DedipAgentWebService {
 
         /// <remarks/>
         public System.IAsyncResult BeginGetProcOutput(int procId, bool getErrors, System.AsyncCallback callback, object asyncState) {
-            return this.BeginInvoke("GetProcOutput", new object[] {procId, getErrors}, callback, asyncState);
+            return this.BeginInvoke("GetProcOutput", new object[] {procId, getErrors}, Guard(callback), asyncState);
         }
 
         /// <remarks/>
@@ -141,7 +141,7 @@ namespace WebDedip_vASP.DedipAgentWebService {
 
         /// <remarks/>
         public System.IAsyncResult BeginGetProcFilesAndOutput(int procId, bool buildOutput, System.AsyncCallback callback, object asyncState) {
-            return this.BeginInvoke("GetProcFilesAndOutput", new object[] {procId, buildOutput}, callback, asyncState);
+            return this.BeginInvoke("GetProcFilesAndOutput", new object[] {procId, buildOutput}, Guard(callback), asyncState);
         }
 
         /// <remarks/>
@@ -159,7 +159,7 @@ namespace WebDedip_vASP.DedipAgentWebService {
 
         /// <remarks/>
         public System.IAsyncResult BeginSuspendProc(int procId, System.AsyncCallback callback, object asyncState) {
-            return this.BeginInvoke("SuspendProc", new object[] {procId}, callback, asyncState);
+            return this.BeginInvoke("SuspendProc", new object[] {procId}, Guard(callback), asyncState);
         }
 
         /// <remarks/>
@@ -177,7 +177,7 @@ namespace WebDedip_vASP.DedipAgentWebService {
 
         /// <remarks/>
         public System.IAsyncResult BeginResumeProc(int procId, System.AsyncCallback callback, object asyncState) {
-            return this.BeginInvoke("ResumeProc", new object[] {procId}, callback, asyncState);
+            return this.BeginInvoke("ResumeProc", new object[] {procId}, Guard(callback), asyncState);
         }
 
         /// <remarks/>
@@ -195,13 +195,29 @@ namespace WebDedip_vASP.DedipAgentWebService {
 
         /// <remarks/>
         public System.IAsyncResult BeginAbortProc(int procId, System.AsyncCallback callback, object asyncState) {
-            return this.BeginInvoke("AbortProc", new object[] {procId}, callback, asyncState);
+            return this.BeginInvoke("AbortProc", new object[] {procId}, Guard(callback), asyncState);
         }
 
         /// <remarks/>
         public object[] EndAbortProc(System.IAsyncResult asyncResult) {
             object[] results = this.EndInvoke(asyncResult);
             return ToError(results[0]);
+        }
+
+        // A callback runs on a pool thread, where an exception it lets out would end the host.
+        private static System.AsyncCallback Guard(System.AsyncCallback callback) {
+            if (callback == null)
+                return null;
+            return delegate(System.IAsyncResult ar) {
+                try {
+                    callback(ar);
+                }
+                catch (System.Exception e) {
+                    using (log4net.NDC.Push("")) {
+                        Global.Logger.Error("Error in an agent call's callback.", e);
+                    }
+                }
+            };
         }
 
         private static object[] ToError(object result) {
