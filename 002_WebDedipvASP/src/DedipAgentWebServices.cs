@@ -113,6 +113,7 @@ namespace WebDedip_vASP
 			this.agentName = agentName;
 			this.dataFolder = dataFolder;
 			base.Url = url;
+			base.Timeout = Convert.ToInt32( ConfigurationSettings.AppSettings[ "agentCallTimeOut" ] );
 		}
 
 		public void AbortWebRequest()

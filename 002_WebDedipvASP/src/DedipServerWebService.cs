@@ -76,7 +76,7 @@ namespace WebDedip_vASP
 			
 			// 'Arm' input values file watcher
 			File.Create( procIVPath ).Close();
-			System.IO.FileSystemWatcher fsw = new System.IO.FileSystemWatcher( procPath, "InputValues.xml" );
+			System.IO.FileSystemWatcher fsw = new System.IO.FileSystemWatcher( Path.GetDirectoryName( procIVPath ), Path.GetFileName( procIVPath ) );
 			fsw.InternalBufferSize = 4;
 			fsw.NotifyFilter = System.IO.NotifyFilters.LastWrite;
 			fsw.Changed += new System.IO.FileSystemEventHandler(OnIVChanged);

@@ -365,6 +365,10 @@ namespace WebDedip_vASP
 
 		private void ValidationHandler( Object sender, ValidationEventArgs args )
 		{
+			// a request that names no schema draws a warning for each element; only errors make it invalid
+			if ( args.Severity == XmlSeverityType.Warning )
+				return;
+
 			buffer.AppendFormat( "SEVERITY: {0}\n", args.Severity );
 			buffer.AppendFormat( "MESSAGE : {0}\n\n", args.Message );
 		}
