@@ -107,8 +107,8 @@ namespace WebDedip_vASP
 				}
 				else
 				{
-					// return input values content
-					fs = File.OpenRead( procIVPath );
+					// return input values content (the page that wrote them may not have closed the file yet)
+					fs = new FileStream( procIVPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite );
 					inputValuesContent = new byte[ fs.Length ];
 					fs.Read( inputValuesContent , 0 , ( int ) fs.Length );
 					fs.Close();
