@@ -1,7 +1,5 @@
 using System;
 using System.Net;
-using System.Net.Http;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -61,17 +59,8 @@ namespace WebDedip.Tests
 			var (url, html) = (b.Url, b.Html);
 			var procId = Regex.Match(html, "procFilesPopUp\\([^)]*&#39;(\\d+)&#39;\\)").Groups[1].Value;
 			b.Get($"UploadFiles.aspx?typeFiles=proc&ownerId={a.Owner}&appId={a.Id}&procId={procId}&appName={a.Name}&procName=P1");
-			var fields = Browser.Fields(b.Html);
-			fields["fileType1"] = "radBtnE_1";
-			fields["uploadBtn"] = "Upload";
-			var form = new MultipartFormDataContent();
-			foreach (var f in fields)
-				form.Add(new StringContent(f.Value), f.Key);
-			form.Add(new ByteArrayContent(Encoding.ASCII.GetBytes("echo build\n")), "file0", "build.bat");
-			form.Add(new ByteArrayContent(Encoding.ASCII.GetBytes("echo run\n")), "file1", "run.bat");
-			var action = WebUtility.HtmlDecode(Regex.Match(b.Html, "<form[^>]*action=\"([^\"]*)\"").Groups[1].Value);
-			var http = (HttpClient)typeof(Browser).GetField("http", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(b);
-			var uploaded = http.PostAsync(new Uri(new Uri(b.Url), action), form).Result.Content.ReadAsStringAsync().Result;
+			var uploaded = b.PostFiles("uploadBtn", new[] { ("fileType1", "radBtnE_1") },
+				("file0", "build.bat", Encoding.ASCII.GetBytes("echo build\n")), ("file1", "run.bat", Encoding.ASCII.GetBytes("echo run\n")));
 			Assert.Contains("<b>run.bat</b> uploaded successfully", uploaded);
 			(b.Url, b.Html) = (url, html);
 			b.Post("procFiles");
