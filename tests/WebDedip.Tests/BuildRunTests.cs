@@ -59,5 +59,25 @@ namespace WebDedip.Tests
 			Assert.Matches(">P2</td><td>Skipped</td>", console);
 			Assert.Contains("Run process on Agent ended with an exitcode of 2", console);
 		}
+
+		[Fact]
+		public void AnIntermediateFileTheSourceDidNotProduceEndsTheDependencyAbnormally()
+		{
+			using var b = Browser.LogIn("alice", "alice1");
+			using var s = new Scenario(b);
+			s.AddProc("P1", 0, null, "echo nothing");
+			s.AddProc("P2", 2, null, "echo never");
+			s.AddDependency("P1", "P2", "missing.txt");
+			s.Click("Build App");
+			s.WaitForStatus("Normal Build");
+
+			s.Click("Run App");
+			s.WaitForStatus("Abnormal Completion");
+			var console = s.ConsoleProcs();
+			Assert.Matches(">P1</td><td>Normal Completion</td>", console);
+			Assert.Matches(">FT</td><td>Abnormal Completion</td>", console);
+			Assert.Matches(">P2</td><td>Skipped</td>", console);
+			Assert.Contains("Intermediate file &#39;missing.txt&#39; was not produced by the process.", console);
+		}
 	}
 }
