@@ -1002,7 +1002,8 @@ namespace WebDedip_vASP{
 				SaveFile(outputDS, prefix + "Output.txt", "text/plain", "output", Encoding.UTF8.GetBytes(procFilesAndOutput.Output));
 			if(procFilesAndOutput.Errors != null && !procFilesAndOutput.Errors.Equals(""))
 				SaveFile(errorDS, prefix + "Errors.txt", "text/plain", "error", Encoding.UTF8.GetBytes(procFilesAndOutput.Errors));
-			filesDS.WriteXml(cacheFolderPath + (buildOutput ? "\\CompiledSourceFiles.data" : "\\OutputFiles.data"), XmlWriteMode.WriteSchema);
+			if(buildOutput)
+				filesDS.WriteXml(cacheFolderPath + "\\CompiledSourceFiles.data", XmlWriteMode.WriteSchema);
 			outputDS.WriteXml(cacheFolderPath + "\\OutputFiles.data", XmlWriteMode.WriteSchema);
 			errorDS.WriteXml(cacheFolderPath + "\\ErrorFiles.data", XmlWriteMode.WriteSchema);
 		}

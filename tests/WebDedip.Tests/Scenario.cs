@@ -110,7 +110,6 @@ namespace WebDedip.Tests
 
 		public void Dispose()
 		{
-			if (Environment.GetEnvironmentVariable("KEEP") != null) return;
 			B.Get(AppPage);
 			B.Post("deleteBtn");
 		}
