@@ -91,13 +91,14 @@ END//
 -- or the app is not the owner's.
 DROP PROCEDURE IF EXISTS UpdateApp//
 CREATE PROCEDURE UpdateApp(IN ownerId INT, IN appId INT, IN appName VARCHAR(15),
-                           IN description VARCHAR(200), OUT appUpdatedCompletely BOOLEAN)
+                           IN description VARCHAR(200), IN samd BOOLEAN, OUT appUpdatedCompletely BOOLEAN)
 BEGIN
   IF EXISTS (SELECT 1 FROM apps WHERE owner_id = ownerId AND app_name = appName AND id <> appId)
      OR NOT EXISTS (SELECT 1 FROM apps WHERE id = appId AND owner_id = ownerId) THEN
     SET appUpdatedCompletely = 0;
   ELSE
-    UPDATE apps SET apps.app_name = appName, apps.description = IFNULL(description, '') WHERE apps.id = appId;
+    UPDATE apps SET apps.app_name = appName, apps.description = IFNULL(description, ''), apps.samd = IFNULL(samd, 0)
+      WHERE apps.id = appId;
     SET appUpdatedCompletely = 1;
   END IF;
 END//

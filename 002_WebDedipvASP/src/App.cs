@@ -386,6 +386,7 @@ namespace WebDedip_vASP
 					cmd.Parameters.Add("@appId",SqlDbType.Int).Value = appId;
 					cmd.Parameters.Add("@appName",SqlDbType.VarChar,15).Value = appName;
 					cmd.Parameters.Add("@description",SqlDbType.VarChar,200).Value = description;
+					cmd.Parameters.Add("@samd",SqlDbType.Bit).Value = samd;
 					cmd.Parameters.Add("@appUpdatedCompletely",SqlDbType.Bit).Direction = ParameterDirection.Output;
 
 					con.Open();

@@ -144,11 +144,20 @@ namespace WebDedip.Tests
 			Create(alice, own);
 			string sharedId = AppId(bob, owner, shared, "view"), ownId = AppId(bob, owner, own, "view");
 			string view = bob.Get("DedipApp.aspx?mode=view&ownerId=" + owner + "&appId=" + sharedId + "&appName=" + shared + "&samd=True&counter=0");
+			string ownAliceId = AppId(alice, owner, own);
+			alice.Get(EditUrl(owner, ownAliceId, own));
+			Assert.Contains("was successfully updated.", alice.Post("createEditBtn", ("samd", "on")));
+			string sharedOnEditId = AppId(bob, owner, own, "view");
+			alice.Get(EditUrl(owner, ownAliceId, own).Replace("samd=False", "samd=True"));
+			alice.Post("createEditBtn", ("samd", null));
+			string unsharedId = AppId(bob, owner, own, "view");
 			Delete(alice, owner, AppId(alice, owner, shared), shared);
-			Delete(alice, owner, AppId(alice, owner, own), own);
+			Delete(alice, owner, ownAliceId, own);
 			Assert.NotNull(sharedId);
 			Assert.Null(ownId);
 			Assert.Matches("<input[^>]*name=\"createEditBtn\"[^>]*disabled", view);
+			Assert.Equal(ownAliceId, sharedOnEditId);
+			Assert.Null(unsharedId);
 		}
 	}
 }
