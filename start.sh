@@ -21,10 +21,9 @@ for p in 001_WebDedipvASP/DedipAgent.csproj 002_WebDedipvASP/DedipServer.csproj 
 done
 
 # Stop what runs
-pkill -f fastcgi-mono-server4 || true
-pkill -f TdsServer.dll || true
-[ -f "$RUN/nginx.pid" ] && kill "$(cat "$RUN/nginx.pid")" 2>/dev/null || true
-pkill -x nginx || true
+for f in fastcgi tds nginx; do
+	[ -f "$RUN/$f.pid" ] && kill "$(cat "$RUN/$f.pid")" 2>/dev/null || true
+done
 sleep 1
 
 # Registry values an installer sets (Mono keeps HKLM under /etc/mono/registry)
@@ -46,12 +45,14 @@ mysql dedip -e "SET @f = FROM_BASE64('$(printf %s "$AGENT1_FOLDER" | base64 -w0)
 
 # SQL Server stand-in
 nohup dotnet "$ROOT/stubs/TdsServer/bin/Release/net10.0/TdsServer.dll" >"$RUN/tds.log" 2>&1 &
+echo $! >"$RUN/tds.pid"
 
 # Web host: both applications in one mono-fastcgi-server4, cmd.exe stand-in on its PATH
 cd "$RUN"
 MONO_IOMAP=all PATH="$ROOT/stubs:$PATH" nohup fastcgi-mono-server4 \
 	/applications=/DedipServer:"$ROOT/002_WebDedipvASP/src",/DedipAgent1:"$ROOT/001_WebDedipvASP/src" \
 	/socket=tcp:127.0.0.1:9000 >"$RUN/fastcgi.log" 2>&1 &
+echo $! >"$RUN/fastcgi.pid"
 cat > "$RUN/nginx.conf" <<NGINX
 pid $RUN/nginx.pid;
 error_log $RUN/nginx-error.log;
