@@ -67,9 +67,6 @@ namespace WebDedip_vASP
 		// An app's own (input) files are in its folder (procId -1), a proc's in its Processes folder
 		private static string GetDataFilePath(int ownerId, int appId, int procId, string dsName)
 		{
-			if (dsName == null || !dsName.EndsWith(".data") || dsName.IndexOfAny(new char[] { '\\', '/' }) != -1)
-				throw new ArgumentException("Invalid data file: " + dsName);
-
 			return Global.DedipServerPath + "\\" + ownerId + "\\" + appId +
 				((procId == -1) ? "" : "\\Processes\\" + procId) + "\\" + dsName;
 		}

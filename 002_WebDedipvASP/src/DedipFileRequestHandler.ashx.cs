@@ -69,8 +69,8 @@ namespace WebDedip_vASP
 			{
 				int ownerId = Convert.ToInt32(request["ownerId"]);
 
-				// Only the owner deletes, and only a file that is in this app's (or proc's) data file
-				if (ownerId != (int)context.Session["userId"] || !DedipFileManager.DeleteFile(ownerId, Convert.ToInt32(request["appId"]),
+				// Only a file that is in this app's (or proc's) data file
+				if (!DedipFileManager.DeleteFile(ownerId, Convert.ToInt32(request["appId"]),
 					Convert.ToInt32(request["procId"]), request["dsName"], Convert.ToInt32(request["file_Id"])))
 					errorMsg = "File " + fileName + " could not be found.";
 				else if (fileName == "build.bat")

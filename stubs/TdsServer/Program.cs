@@ -1,10 +1,9 @@
 // TdsServer: a stand-in for SQL Server that hands each stored-procedure call to the MariaDB
 // procedure of the same name. It speaks just enough TDS 7.4 for System.Data.SqlClient: PRELOGIN
 // (no TLS), LOGIN7 (the user, password and database open a MariaDB connection with MySqlConnector),
-// RPC calls (parameters matched by name, result sets, output parameters, errors), SQL batches
-// (run as they are on MariaDB) and attention. Every answer comes from MariaDB.
-// Usage:       dotnet TdsServer.dll [port]        (listens on 127.0.0.1, port 1433 by default)
-// Environment: TDS_MYSQL_SERVER = MariaDB host name or unix socket path (default: localhost)
+// and RPC calls (parameters matched by name, result sets, output parameters, errors). Every answer
+// comes from MariaDB on localhost.
+// Usage:       dotnet TdsServer.dll        (listens on 127.0.0.1:1433)
 using System.Data;
 using System.Globalization;
 using System.Net;
@@ -19,10 +18,9 @@ static class Program
     static void Main(string[] args)
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        int port = args.Length > 0 ? int.Parse(args[0]) : 1433;
-        var listener = new TcpListener(IPAddress.Loopback, port);
+        var listener = new TcpListener(IPAddress.Loopback, 1433);
         listener.Start();
-        Log($"listening on 127.0.0.1:{port}, MariaDB at {Session.MySqlServer}");
+        Log("listening on 127.0.0.1:1433");
         while (true)
         {
             var client = listener.AcceptTcpClient();
@@ -38,7 +36,7 @@ static class Program
 /// client's parameter the raw bytes as sent, so that an output value goes back in the same type.</summary>
 class TypeInfo
 {
-    public byte Type; public int Len; public bool Plp; public byte Scale; public byte[] Raw;
+    public byte Type; public int Len; public bool Plp; public byte[] Raw;
 }
 
 /// <summary>Little-endian token writer.</summary>
@@ -63,14 +61,13 @@ class W
 
 class Session
 {
-    public static readonly string MySqlServer = Environment.GetEnvironmentVariable("TDS_MYSQL_SERVER") is { Length: > 0 } s ? s : "localhost";
     static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // SQL_Latin1_General_CP1_CI_AS
     static readonly Encoding Cp1252 = Encoding.GetEncoding(1252);
     static readonly DateTime Base1900 = new(1900, 1, 1);
     const byte DONE = 0xFD, DONEPROC = 0xFE, DONEINPROC = 0xFF;
 
     readonly TcpClient client; readonly NetworkStream ns; readonly ushort spid;
-    int packetSize = 4096; byte packetId; MySqlConnection db; string who; volatile MySqlCommand running; string connString;
+    int packetSize = 4096; byte packetId; MySqlConnection db; string who;
 
     public Session(TcpClient c, ushort id) { client = c; ns = c.GetStream(); spid = id; who = $"#{id} {c.Client.RemoteEndPoint}"; }
 
@@ -78,16 +75,7 @@ class Session
     {
         try
         {
-            // A reader task queues the client's messages, so that an attention can cancel the MariaDB
-            // statement still running for the request before it (KILL QUERY).
-            var queue = new System.Collections.Concurrent.BlockingCollection<(byte, byte, byte[])>();
-            Task.Factory.StartNew(() =>
-            {
-                try { while (ReadMessage(out var t, out var st, out var d)) { if (t == 6 && running != null) KillQuery(); queue.Add((t, st, d)); } }
-                catch (Exception) { }
-                finally { queue.CompleteAdding(); }
-            }, TaskCreationOptions.LongRunning);
-            foreach (var (type, status, data) in queue.GetConsumingEnumerable())
+            while (ReadMessage(out var type, out var status, out var data))
             {
                 var w = new W();
                 if ((status & 0x18) != 0 && db != null) // reset connection: fresh MariaDB session state
@@ -100,11 +88,6 @@ class Session
                     case 0x12: Send(PreLogin()); break;
                     case 0x10: if (!Login(data)) return; break;
                     case 0x03 when db != null: Rpc(data, w); Send(w.ToArray()); break;
-                    case 0x01 when db != null: Batch(data, w); Send(w.ToArray()); break;
-                    case 0x06: // attention: the request before it has been answered in full already
-                        Program.Log($"{who}: attention");
-                        Send(new W().Done(DONE, 0x20, 0, 0).ToArray());
-                        break;
                     default:
                         Program.Log($"{who}: unsupported packet type {type}");
                         Send(w.Error(50000, 16, $"TdsServer: packet type {type} not supported here", null).Done(DONE, 0x02, 0, 0).ToArray());
@@ -113,19 +96,7 @@ class Session
             }
         }
         catch (Exception e) { Program.Log($"{who}: connection error: {e.GetType().Name}: {e.Message}"); }
-        finally { db?.Dispose(); client.Dispose(); Program.Log($"{who}: closed"); }
-    }
-
-    /// <summary>Stops the statement running on this session's MariaDB connection (from another connection).</summary>
-    void KillQuery()
-    {
-        try
-        {
-            using var k = new MySqlConnection(connString);
-            k.Open();
-            new MySqlCommand($"KILL QUERY {db.ServerThread}", k).ExecuteNonQuery();
-        }
-        catch (Exception e) { Program.Log($"{who}: cancel failed: {e.Message}"); }
+        finally { db?.Dispose(); client.Dispose(); }
     }
 
     // ---- packets ----
@@ -192,11 +163,11 @@ class Session
         for (int i = 0; i < pwd.Length; i++) { int b = d[U16(44) + i] ^ 0xA5; pwd[i] = (byte)((b & 0x0F) << 4 | b >> 4); }
         var csb = new MySqlConnectionStringBuilder
         {
-            Server = MySqlServer, UserID = user, Password = Encoding.Unicode.GetString(pwd), Database = database,
+            Server = "localhost", UserID = user, Password = Encoding.Unicode.GetString(pwd), Database = database,
             AllowUserVariables = true, GuidFormat = MySqlGuidFormat.None, ConvertZeroDateTime = true, DefaultCommandTimeout = 0,
         };
         var w = new W();
-        try { db = new MySqlConnection(connString = csb.ConnectionString); db.Open(); }
+        try { db = new MySqlConnection(csb.ConnectionString); db.Open(); }
         catch (Exception e)
         {
             Program.Log($"{who}: login failed for '{user}' database '{database}': {e.Message}");
@@ -206,7 +177,6 @@ class Session
         }
         packetSize = size >= 512 && size <= 32767 ? size : 4096;
         who += $" {user}@{db.Database}";
-        Program.Log($"{who}: logged in, packet size {packetSize}");
         w.EnvChange(1, db.Database, "master");
         w.Token(0xE3, t => t.U8(7).U8(Collation.Length).Bytes(Collation).U8(0));
         w.EnvChange(4, packetSize.ToString(), "4096");
@@ -270,8 +240,7 @@ class Session
             case 0x34: t.Len = -2; break;                                 // INT2
             case 0x38: t.Len = -4; break;                                 // INT4
             case 0x7F: case 0x3E: t.Len = -8; break;                      // INT8, FLT8
-            case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x24: t.Len = d[p++]; break; // INTN BITN FLTN DATETIMN GUID
-            case 0x6A: case 0x6C: t.Len = d[p++]; p++; t.Scale = d[p++]; break;          // DECIMALN NUMERICN
+            case 0x26: case 0x68: case 0x6D: case 0x6F: t.Len = d[p++]; break; // INTN BITN FLTN DATETIMN
             case 0xA7: case 0xAF: case 0xE7: case 0xEF:                   // (N)VARCHAR, (N)CHAR
                 t.Len = BitConverter.ToUInt16(d, p); p += 7; t.Plp = t.Len == 0xFFFF; break;
             case 0xA5: case 0xAD: t.Len = BitConverter.ToUInt16(d, p); p += 2; t.Plp = t.Len == 0xFFFF; break; // VARBINARY, BINARY
@@ -314,10 +283,6 @@ class Session
                 return v.Length == 4
                     ? Base1900.AddDays(BitConverter.ToUInt16(v, 0)).AddMinutes(BitConverter.ToUInt16(v, 2))
                     : Base1900.AddDays(BitConverter.ToInt32(v, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(v, 4) * 10 / 3.0));
-            case 0x24: return new Guid(v).ToString();
-            case 0x6A: case 0x6C:
-                var mag = new System.Numerics.BigInteger(v.AsSpan(1), isUnsigned: true);
-                return (decimal)mag / (decimal)Math.Pow(10, t.Scale) * (v[0] == 1 ? 1 : -1);
             case 0xA7: case 0xAF: return Cp1252.GetString(v);
             case 0xE7: case 0xEF: case 0xF1: return Encoding.Unicode.GetString(v).TrimStart('\uFEFF');
             default: return v; // binary
@@ -361,9 +326,7 @@ class Session
         }
         cmd.CommandText = (sets.Count > 0 ? "SET " + string.Join(", ", sets) + "; " : "") +
                           $"CALL `{proc.Replace("`", "``")}`({string.Join(", ", args)})";
-        running = cmd;
-        try { using var r = cmd.ExecuteReader(); WriteResults(r, w, DONEINPROC); }
-        finally { running = null; }
+        using (var r = cmd.ExecuteReader()) WriteResults(r, w, DONEINPROC);
 
         var outs = pars.Where(x => (x.Status & 0x01) != 0).ToList();
         var values = outs.Select(x => x.Value).ToArray();
@@ -385,28 +348,6 @@ class Session
         w.U8(0x79).U32(0); // RETURNSTATUS 0
         w.Bytes(rv.ToArray());
         w.Done(DONEPROC, doneMore, 0xE0, 0);
-    }
-
-    // ---- SQL batch ----
-
-    void Batch(byte[] d, W w)
-    {
-        int p = (int)BitConverter.ToUInt32(d, 0);
-        string sql = Encoding.Unicode.GetString(d, p, d.Length - p);
-        try
-        {
-            using var cmd = new MySqlCommand(sql, db);
-            running = cmd;
-            using var r = cmd.ExecuteReader();
-            WriteResults(r, w, DONE);
-            w.Done(DONE, r.RecordsAffected >= 0 ? 0x10 : 0, 0xC1, Math.Max(r.RecordsAffected, 0));
-        }
-        catch (Exception e)
-        {
-            Program.Log($"{who}: batch: {e.Message}");
-            w.Error(50000, 16, e.Message, null).Done(DONE, 0x02, 0xC1, 0);
-        }
-        finally { running = null; }
     }
 
     // ---- result sets ----
@@ -505,7 +446,6 @@ class Session
                 if (ticks >= 25920000) { days++; ticks = 0; }
                 w.U8(8).U32(days).U32(ticks);
                 break;
-            case 0x24: if (v == null) w.U8(0); else w.U8(16).Bytes(Guid.Parse(ToStr(v)).ToByteArray()); break;
             case 0xA7: case 0xAF: case 0xE7: case 0xEF: case 0xF1: case 0xA5: case 0xAD:
                 byte[] b = v == null ? null : t.Type is 0xA5 or 0xAD ? (v as byte[] ?? Encoding.UTF8.GetBytes(ToStr(v)))
                     : t.Type is 0xA7 or 0xAF ? Cp1252.GetBytes(ToStr(v)) : Encoding.Unicode.GetBytes(ToStr(v));

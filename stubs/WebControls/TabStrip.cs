@@ -124,11 +124,8 @@ namespace Microsoft.Web.UI.WebControls
             return false;
         }
 
-        public event EventHandler SelectedIndexChange;
-
         public virtual void RaisePostDataChangedEvent()
         {
-            if (SelectedIndexChange != null) SelectedIndexChange(this, EventArgs.Empty);
         }
     }
 
