@@ -15,8 +15,40 @@ namespace WebDedip_vASP
 		private DedipFileManager(){}
 		public static DedipFileManager GetInstance() { return instance; }
 
-		public static bool SaveFile()
+		/// <summary>
+		/// Adds the file's row to the database (InsertFile, under the app's or proc's id) and its content to
+		/// the data file's DataSet ds. False when the file already exists (then nothing is added).
+		/// </summary>
+		public static bool SaveFile(int id, DataSet ds, string fileName, string contentType, string fileType, byte[] fileContent)
 		{
+			int newFileId = -1;
+
+			using (SqlConnection con = new SqlConnection(ConfigurationSettings.AppSettings["DedipDbCon"]))
+			{
+				using (SqlCommand cmd = new SqlCommand("InsertFile", con))
+				{
+					cmd.CommandType = CommandType.StoredProcedure;
+
+					cmd.Parameters.Add("@id", SqlDbType.Int).Value = id;
+					cmd.Parameters.Add("@fileName", SqlDbType.VarChar, 50).Value = fileName;
+					cmd.Parameters.Add("@contentType", SqlDbType.VarChar, 30).Value = contentType;
+					cmd.Parameters.Add("@fileType", SqlDbType.VarChar, 10).Value = fileType;
+					cmd.Parameters.Add("@fileSize", SqlDbType.Int).Value = fileContent.Length;
+					cmd.Parameters.Add("@insertedFileId", SqlDbType.Int).Direction = ParameterDirection.Output;
+
+					con.Open();
+					cmd.ExecuteNonQuery();
+					newFileId = (int)cmd.Parameters["@insertedFileId"].Value;
+				}
+			}
+
+			if (newFileId == -1)
+				return false;
+
+			DataRow newRow = ds.Tables[0].NewRow();
+			newRow["File_Id"] = newFileId;
+			newRow["FileContent"] = fileContent;
+			ds.Tables[0].Rows.Add(newRow);
 			return true;
 		}
 

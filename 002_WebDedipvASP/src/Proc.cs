@@ -995,13 +995,13 @@ namespace WebDedip_vASP{
 			DataSet outputDS = buildOutput ? ReadEmptyFileStore(cacheFolderPath + "\\OutputFiles.data") : filesDS;
 			DataSet errorDS = ReadEmptyFileStore(cacheFolderPath + "\\ErrorFiles.data");
 			foreach(DataRow row in procFilesAndOutput.ProcFiles.Rows)
-				SaveFile(filesDS, (string)row["FileName"], "application/octet-stream",
+				DedipFileManager.SaveFile(procId, filesDS, (string)row["FileName"], "application/octet-stream",
 						buildOutput ? "compiled" : "output", (byte[])row["FileContent"]);
 			string prefix = buildOutput ? "Build" : "Run";
 			if(procFilesAndOutput.Output != null && !procFilesAndOutput.Output.Equals(""))
-				SaveFile(outputDS, prefix + "Output.txt", "text/plain", "output", Encoding.UTF8.GetBytes(procFilesAndOutput.Output));
+				DedipFileManager.SaveFile(procId, outputDS, prefix + "Output.txt", "text/plain", "output", Encoding.UTF8.GetBytes(procFilesAndOutput.Output));
 			if(procFilesAndOutput.Errors != null && !procFilesAndOutput.Errors.Equals(""))
-				SaveFile(errorDS, prefix + "Errors.txt", "text/plain", "error", Encoding.UTF8.GetBytes(procFilesAndOutput.Errors));
+				DedipFileManager.SaveFile(procId, errorDS, prefix + "Errors.txt", "text/plain", "error", Encoding.UTF8.GetBytes(procFilesAndOutput.Errors));
 			if(buildOutput)
 				filesDS.WriteXml(cacheFolderPath + "\\CompiledSourceFiles.data", XmlWriteMode.WriteSchema);
 			outputDS.WriteXml(cacheFolderPath + "\\OutputFiles.data", XmlWriteMode.WriteSchema);
@@ -1013,28 +1013,6 @@ namespace WebDedip_vASP{
 			ds.Tables[0].Clear();
 			return ds;
 		}
-		/// <summary>
-		/// Adds the file's row to the database (InsertFile) and its content to the file store.
-		/// </summary>
-		private void SaveFile(DataSet ds, string fileName, string contentType, string fileType, byte[] fileContent){
-			using(SqlConnection dedipDbCon = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["DedipDbCon"])){
-				using(SqlCommand insertFile = new SqlCommand("InsertFile", dedipDbCon)){
-					insertFile.CommandType = CommandType.StoredProcedure;
-					insertFile.Parameters.Add("@id", SqlDbType.Int).Value = procId;
-					insertFile.Parameters.Add("@fileName", SqlDbType.VarChar, 50).Value = fileName;
-					insertFile.Parameters.Add("@contentType", SqlDbType.VarChar, 30).Value = contentType;
-					insertFile.Parameters.Add("@fileType", SqlDbType.VarChar, 10).Value = fileType;
-					insertFile.Parameters.Add("@fileSize", SqlDbType.Int).Value = fileContent.Length;
-					insertFile.Parameters.Add("@insertedFileId", SqlDbType.Int).Direction = ParameterDirection.Output;
-					dedipDbCon.Open();
-					insertFile.ExecuteNonQuery();
-					int fileId = (int)insertFile.Parameters["@insertedFileId"].Value;
-					if(fileId != -1)
-						ds.Tables[0].Rows.Add(new object[]{fileId, fileContent});
-				}
-			}
-		}
-
 		/// <summary>
 		/// The procs just before this one in the app's graph: for a proc, the dependencies ("FT")
 		/// that feed it; for a dependency, its source proc.

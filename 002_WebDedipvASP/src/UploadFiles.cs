@@ -226,45 +226,9 @@ namespace WebDedip_vASP
 
 			try
 			{
-				int newFileId = -1;
-				
-				using ( SqlConnection insertRowConnection = new SqlConnection(ConfigurationSettings.AppSettings["DedipDbCon"]) )
-				{	
-					using (SqlCommand insertRowCommand = new SqlCommand("InsertFile", insertRowConnection ))
-					{
-						insertRowCommand.CommandType = CommandType.StoredProcedure;
-				
-						// Passing parameters through SQLParameters
-						insertRowCommand.Parameters.Add(
-							"@id", SqlDbType.Int ).Value = ( Request["procId"].Equals("-1") ) 
-							? (int)this.ViewState["appId"] : (int)this.ViewState["procId"];
-						insertRowCommand.Parameters.Add(
-							"@fileName", SqlDbType.VarChar, 50 ).Value = pathFilename;
-						insertRowCommand.Parameters.Add(
-							"@contentType", SqlDbType.VarChar, 30 ).Value = fileContentType;
-						insertRowCommand.Parameters.Add(
-							"@fileType", SqlDbType.VarChar, 10 ).Value = fileType;
-						insertRowCommand.Parameters.Add(
-							"@fileSize", SqlDbType.Int ).Value = fileContentLength;
-
-						insertRowCommand.Parameters.Add(
-							"@insertedFileId", SqlDbType.Int ).Direction = ParameterDirection.Output;
-												
-						insertRowConnection.Open();
-				
-						insertRowCommand.ExecuteNonQuery();
-						newFileId = (int)insertRowCommand.Parameters["@insertedFileId"].Value;
-					}
-				}
-
-				if (newFileId != -1)
+				int id = ( Request["procId"].Equals("-1") ) ? (int)this.ViewState["appId"] : (int)this.ViewState["procId"];
+				if (DedipFileManager.SaveFile(id, ds, pathFilename, fileContentType, fileType, fileContent))
 				{
-					DataRow newRow;
-					newRow = ds.Tables[0].NewRow();
-					newRow["File_Id"] = newFileId;
-					newRow["FileContent"] = fileContent;
-					ds.Tables[0].Rows.Add(newRow);
-				
 					// Yes, the row was INSERTED...Display this fact...
 					buffer.Append("<li><span style=\"color:green;\">File <b>" + file.FileName +
 						"</b> uploaded successfully.");
