@@ -326,7 +326,7 @@ class Session
         }
         cmd.CommandText = (sets.Count > 0 ? "SET " + string.Join(", ", sets) + "; " : "") +
                           $"CALL `{proc.Replace("`", "``")}`({string.Join(", ", args)})";
-        using (var r = cmd.ExecuteReader()) WriteResults(r, w, DONEINPROC);
+        using (var r = cmd.ExecuteReader()) WriteResults(r, w);
 
         var outs = pars.Where(x => (x.Status & 0x01) != 0).ToList();
         var values = outs.Select(x => x.Value).ToArray();
@@ -354,7 +354,7 @@ class Session
 
     /// <summary>Sends each result set with columns (COLMETADATA, ROWs, a DONE token with a count).
     /// Rows are read in full first, so a MariaDB error never leaves half a result set.</summary>
-    static void WriteResults(MySqlDataReader r, W w, byte doneToken)
+    static void WriteResults(MySqlDataReader r, W w)
     {
         do
         {
@@ -372,7 +372,7 @@ class Session
                 w.U8(0xD1);
                 for (int i = 0; i < n; i++) WriteValue(w, types[i], row[i]);
             }
-            w.Done(doneToken, 0x11, 0xC1, rows.Count);
+            w.Done(DONEINPROC, 0x11, 0xC1, rows.Count);
         } while (r.NextResult());
     }
 
