@@ -593,10 +593,11 @@ namespace WebDedip_vASP
 			else
 			{
 				appStatus = "Error transferring Input files to Agent " + das.AgentName;
-				if(!failInfo.Equals(""))
-					appErrors.Add(DateTime.UtcNow.ToString() + "   " + failInfo);
-				else
-					appErrors.Add(((DateTime) err[0]).ToString() + "   " + ((Exception) err[1]).Message);
+				lock(appErrors)
+					if(!failInfo.Equals(""))
+						appErrors.Add(DateTime.UtcNow.ToString() + "   " + failInfo);
+					else
+						appErrors.Add(((DateTime) err[0]).ToString() + "   " + ((Exception) err[1]).Message);
 			}
 		}
 
@@ -605,16 +606,24 @@ namespace WebDedip_vASP
 		{
 			appStatus = "Building Processes";
 
-			foreach(DictionaryEntry proc in appProcs)
+			// The procs' callbacks count down under this lock, so none ends the build before all are counted.
+			lock(this)
 			{
-				Proc p = (Proc) proc.Value;
-				if(p.ProcStatus.Equals("Configured"))
+				foreach(DictionaryEntry proc in appProcs)
 				{
-					numBuildingProcs++;					
-					p.Build();
+					Proc p = (Proc) proc.Value;
+					if(p.ProcStatus.Equals("Configured"))
+					{
+						numBuildingProcs++;					
+						p.Build();
+					}
+					else if(p.ProcStatus.Equals("Ready"))
+						numReadyProcs++;
 				}
-				else if(p.ProcStatus.Equals("Ready"))
-					numReadyProcs++;
+
+				// No proc to build: the build is over now
+				if(numBuildingProcs == 0)
+					NumBuildingProcs = 0;
 			}
 		}
 

@@ -50,20 +50,23 @@ namespace WebDedip_vASP
 			App app;
 			ArrayList ids = new ArrayList();
 
-			foreach(DictionaryEntry apps in activeApps)
+			lock(activeApps)
 			{
-				app = (App) apps.Value;
-				if(dirIds.Contains(app.OwnerId))
-					if(app.AppStatus.Equals("Configured") || app.AppStatus.Equals("Ready") || app.AppStatus.Equals("Normal Completion")
-						|| app.AppStatus.Equals("Abnormal Completion") || app.AppStatus.Equals("Normal Build") || app.AppStatus.Equals("Abnormal Build"))
-						ids.Add(app.AppId);
-					else
-						return true;
-			}
+				foreach(DictionaryEntry apps in activeApps)
+				{
+					app = (App) apps.Value;
+					if(dirIds.Contains(app.OwnerId))
+						if(app.AppStatus.Equals("Configured") || app.AppStatus.Equals("Ready") || app.AppStatus.Equals("Normal Completion")
+							|| app.AppStatus.Equals("Abnormal Completion") || app.AppStatus.Equals("Normal Build") || app.AppStatus.Equals("Abnormal Build"))
+							ids.Add(app.AppId);
+						else
+							return true;
+				}
 
-			//Remove configured, ready and finished apps from the active app manager
-			foreach(int id in ids)
-				activeApps.Remove(id);
+				//Remove configured, ready and finished apps from the active app manager
+				foreach(int id in ids)
+					activeApps.Remove(id);
+			}
 
 			return false;
 		}
@@ -71,8 +74,9 @@ namespace WebDedip_vASP
 		public static void BuildApp(int owner, int appId)
 		{
 			// An App already held is reused, so its in-memory counters and errors carry over.
-			if(!activeApps.Contains(appId))
-				activeApps.Add(appId, new App(owner,appId,true));
+			lock(activeApps)
+				if(!activeApps.Contains(appId))
+					activeApps.Add(appId, new App(owner,appId,true));
 
 			// Build runs on its own thread so the request returns immediately.
 			Thread oThread = new Thread(new ThreadStart(((App)activeApps[appId]).Build));
@@ -82,8 +86,9 @@ namespace WebDedip_vASP
 		public static void RunApp(int owner, int appId)
 		{
 			//Get the app from DB to the Hamster. The boolean false specifies that it is not building the whole app but only a proc.
-			if(!activeApps.Contains(appId))
-				activeApps.Add(appId, new App(owner,appId,false));
+			lock(activeApps)
+				if(!activeApps.Contains(appId))
+					activeApps.Add(appId, new App(owner,appId,false));
 
 			Thread oThread = new Thread(new ThreadStart(((App)activeApps[appId]).Run));
 			oThread.Start();
@@ -130,9 +135,10 @@ namespace WebDedip_vASP
 		public static ArrayList GetOwnerApps(int owner)
 		{
 			ArrayList apps = new ArrayList();
-			foreach(DictionaryEntry a in activeApps)
-				if(((App) a.Value).OwnerId == owner)
-					apps.Add(a.Value);
+			lock(activeApps)
+				foreach(DictionaryEntry a in activeApps)
+					if(((App) a.Value).OwnerId == owner)
+						apps.Add(a.Value);
 			return apps;
 		}
 
@@ -180,7 +186,8 @@ namespace WebDedip_vASP
 		public static void RemoveActiveApp(int owner, int appId)
 		{
 			if(!DedipUserManager.IsUserLoggedIn(owner))
-				activeApps.Remove(appId);
+				lock(activeApps)
+					activeApps.Remove(appId);
 		}
 
 		/// <summary>
@@ -191,15 +198,18 @@ namespace WebDedip_vASP
 		{
 			App app;
 			ArrayList ids = new ArrayList();
-			foreach(DictionaryEntry a in activeApps)
+			lock(activeApps)
 			{
-				app = (App) a.Value;
-				if(app.OwnerId == owner && app.AppStatus.Equals("Ready"))
-					ids.Add((int) a.Key);
-			}
+				foreach(DictionaryEntry a in activeApps)
+				{
+					app = (App) a.Value;
+					if(app.OwnerId == owner && app.AppStatus.Equals("Ready"))
+						ids.Add((int) a.Key);
+				}
 
-			foreach(int id in ids)
-				activeApps.Remove(id);
+				foreach(int id in ids)
+					activeApps.Remove(id);
+			}
 		}
 	}
 }

@@ -116,6 +116,13 @@ namespace WebDedip_vASP
 			base.Timeout = Convert.ToInt32( ConfigurationSettings.AppSettings[ "agentCallTimeOut" ] );
 		}
 
+		// Keeps the request of the call in flight, for AbortWebRequest
+		protected override System.Net.WebRequest GetWebRequest( Uri uri )
+		{
+			webRequest = base.GetWebRequest( uri );
+			return webRequest;
+		}
+
 		public void AbortWebRequest()
 		{
 			if( webRequest != null )

@@ -160,7 +160,7 @@ namespace WebDedip_vASP
 		private void InitApp()
 		{
 			app = new App( Convert.ToInt32(Request[ "ownerId"]), Convert.ToInt32(Request[ "appId"] ), Request[ "appName"], Convert.ToBoolean(Request["samd"]),
-                (int)Convert.ToInt16( Request[ "counter"] ) );
+                Convert.ToInt32( Request[ "counter"] ) );
 
 			appName.Text = app.AppName;
 			description.Text = app.Description;

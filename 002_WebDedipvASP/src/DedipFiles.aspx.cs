@@ -35,13 +35,13 @@ namespace WebDedip_vASP
 		{ 
 			get 
 			{ 
-				return "ownerId="   + Request["ownerId"] 
-					 + "&appId="    + Request["appId"]
-					 + "&procId="   + Request["procId"]
-					 + "&typeFiles=" + Request["typeFiles"]
-					 + "&mode="     + Request["mode"]
-					 + "&appName="  + Request["appName"]
-					 + "&procName=" + Request["procName"];
+				return "ownerId="   + HttpUtility.UrlEncode(Request["ownerId"])
+					 + "&appId="    + HttpUtility.UrlEncode(Request["appId"])
+					 + "&procId="   + HttpUtility.UrlEncode(Request["procId"])
+					 + "&typeFiles=" + HttpUtility.UrlEncode(Request["typeFiles"])
+					 + "&mode="     + HttpUtility.UrlEncode(Request["mode"])
+					 + "&appName="  + HttpUtility.UrlEncode(Request["appName"])
+					 + "&procName=" + HttpUtility.UrlEncode(Request["procName"]);
 			} 
 		}
 		
@@ -70,10 +70,10 @@ namespace WebDedip_vASP
 				if (Request["mode"].Equals("edit"))
 				{
 					uploadBtn.Attributes.Add("onclick",
-						"uploadFilesPopUp('" + Request["typeFiles"] + "','"
-						+ Request["ownerId"] + "','"   + Request["appId"]    + "','"
-						+ Request["procId"]  + "','"   + Request["appName"]  + "','"
-						+ Request["procName"]  + "')");
+						"uploadFilesPopUp('" + HttpUtility.JavaScriptStringEncode(Request["typeFiles"]) + "','"
+						+ HttpUtility.JavaScriptStringEncode(Request["ownerId"]) + "','"   + HttpUtility.JavaScriptStringEncode(Request["appId"])    + "','"
+						+ HttpUtility.JavaScriptStringEncode(Request["procId"])  + "','"   + HttpUtility.JavaScriptStringEncode(Request["appName"])  + "','"
+						+ HttpUtility.JavaScriptStringEncode(Request["procName"])  + "')");
 				}
 				else
 					uploadBtn.Disabled = true;
@@ -160,24 +160,24 @@ namespace WebDedip_vASP
 				sb.Append("<tr><td><div onmouseover=\"underlineTxt()\" onmouseout=\"noUnderlineTxt()\" onclick=\"javascript:dedipFilePopUp('");
 				sb.Append(fileId);
 				sb.Append("','");
-				sb.Append(fileName);
+				sb.Append(HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(fileName)));
 				sb.Append("','");
-				sb.Append(contentType);
+				sb.Append(HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(contentType)));
 				sb.Append("','view','");
 				sb.Append(dsName);
 				sb.Append("');\">");
-				sb.Append(fileName);
+				sb.Append(HttpUtility.HtmlEncode(fileName));
 				sb.Append("</div>");
 				
 				if (Request["mode"].Equals("edit"))
 				{
 					sb.Append(" [ <a href=\"DedipFileRequestHandler.ashx?file_Id=");
 					sb.Append(fileId + "&dsName=" + dsName + "&" + RequestParams);
-					sb.Append("&action=delete&fileName=" + fileName + "\">Del</a> ] ");
+					sb.Append("&action=delete&fileName=" + HttpUtility.UrlEncode(fileName) + "\">Del</a> ] ");
 				}
 				sb.Append("[ <a href=\"DedipFileRequestHandler.ashx?file_Id=");
-				sb.Append(fileId + "&dsName=" + dsName + "&ownerId=" + Request["ownerId"] + "&appId=" + Request["appId"] + "&procId=" + Request["procId"]); 
-				sb.Append("&fileName=" + fileName + "&contentType=" + contentType);
+				sb.Append(fileId + "&dsName=" + dsName + "&ownerId=" + HttpUtility.UrlEncode(Request["ownerId"]) + "&appId=" + HttpUtility.UrlEncode(Request["appId"]) + "&procId=" + HttpUtility.UrlEncode(Request["procId"])); 
+				sb.Append("&fileName=" + HttpUtility.UrlEncode(fileName) + "&contentType=" + HttpUtility.UrlEncode(contentType));
 				sb.Append("&action=download\">Dnld</a> ]");
 				sb.Append("</td><td align=\"center\">");
 				sb.Append(fileSize);

@@ -119,7 +119,7 @@ namespace WebDedip_vASP
 					delBtn.Enabled		 = true;
 					procFiles.Enabled    = true;
 					procFiles.Attributes.Add("onclick", "procFilesPopUp('edit','"
-						+ Request["appName"]  + "','"  + procName.Text + "','" + proc.OwnerId  
+						+ HttpUtility.JavaScriptStringEncode(Request["appName"])  + "','"  + HttpUtility.JavaScriptStringEncode(procName.Text) + "','" + proc.OwnerId  
 						+ "','"   + proc.AppId  + "','" + proc.ProcId + "')");
 					ioDependPDL.Enabled  = true;
 					dependsOnPDL.Enabled = true;
@@ -142,7 +142,7 @@ namespace WebDedip_vASP
 					inputFilesLB.Enabled = false;
 					procFiles.Enabled    = true;
 					procFiles.Attributes.Add("onclick", "procFilesPopUp('view','"
-						+ Request["appName"]  + "','"  + procName.Text + "','" + proc.OwnerId  
+						+ HttpUtility.JavaScriptStringEncode(Request["appName"])  + "','"  + HttpUtility.JavaScriptStringEncode(procName.Text) + "','" + proc.OwnerId  
 						+ "','"   + proc.AppId  + "','" + proc.ProcId + "')");
 					delBtn.Enabled       = false;
 					createBtn.Enabled    = false;
@@ -445,8 +445,8 @@ namespace WebDedip_vASP
 				this.ViewState.Remove("proc");
 
 				Response.Write("<script>top.returnValue=\"true\";</script>");
-				Response.Write("<script>alert( 'Process \"" + procName.Text  + "\" was successfully deleted from application \""
-					+ Request["appName"] + "\".' );</script>");
+				Response.Write("<script>alert( 'Process \"" + HttpUtility.JavaScriptStringEncode(procName.Text)  + "\" was successfully deleted from application \""
+					+ HttpUtility.JavaScriptStringEncode(Request["appName"]) + "\".' );</script>");
 				Response.Write("<script>window.close();</script>");
 			}
 			catch (Exception ex)

@@ -115,6 +115,7 @@ namespace WebDedip_vASP
 					fs = null;
 				}
 			}
+			fsw.Dispose();
 
 			return inputValuesContent;
 		}

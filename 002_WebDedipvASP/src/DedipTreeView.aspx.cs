@@ -36,7 +36,7 @@ namespace WebDedip_vASP {
 		
 		user_xml.Insert( 0, @"<?xml version=""1.0"" encoding=""utf-8"" ?>" + Environment.NewLine + @"<TREENODES>" + Environment.NewLine );
 		user_xml.Append( @"<TREENODE TEXT=""Dedip Users"" NODEDATA=""-1"" DefaultStyle=""font-weight: bold;"">" + Environment.NewLine );
-		user_xml.Append( @"<TREENODE TEXT=""" + Session[ "userName" ].ToString() + @""" NODEDATA=""" + Session[ "userId" ].ToString() + @""" DefaultStyle=""color:CornflowerBlue;font-weight: bold;"" />" + Environment.NewLine );
+		user_xml.Append( @"<TREENODE TEXT=""" + System.Security.SecurityElement.Escape( Session[ "userName" ].ToString() ) + @""" NODEDATA=""" + Session[ "userId" ].ToString() + @""" DefaultStyle=""color:CornflowerBlue;font-weight: bold;"" />" + Environment.NewLine );
 		
 		SqlConnection conn = new SqlConnection( ConfigurationSettings.AppSettings[ "DedipDbCon" ] );
 		try{
@@ -49,7 +49,7 @@ namespace WebDedip_vASP {
 				
 				SqlDataReader reader = cmd.ExecuteReader( CommandBehavior.CloseConnection | CommandBehavior.SingleResult );
 				while( reader.Read() )
-					user_xml.Append( @"<TREENODE TEXT=""" + reader.GetString( 0 ) + @""" NODEDATA=""" + reader.GetInt32( 1 ) + @""" />" + Environment.NewLine );
+					user_xml.Append( @"<TREENODE TEXT=""" + System.Security.SecurityElement.Escape( reader.GetString( 0 ) ) + @""" NODEDATA=""" + reader.GetInt32( 1 ) + @""" />" + Environment.NewLine );
 				reader.Close();
 			}
 			finally{

@@ -57,7 +57,8 @@ namespace WebDedip_vASP {
 				}
 			}
 			
-			loggedInUsers.Remove( userId );
+			lock( loggedInUsers )
+				loggedInUsers.Remove( userId );
 			
 		}
 		
@@ -75,7 +76,8 @@ namespace WebDedip_vASP {
 				}
 			}
 
-			loggedInUsers.Clear();
+			lock( loggedInUsers )
+				loggedInUsers.Clear();
 		}
 
 		public static int AuthorizeUser( string username, string password, string hostAddress ) {
@@ -101,7 +103,8 @@ namespace WebDedip_vASP {
 			}
 			
 			if( userId != -1 && userId != -2 )
-				loggedInUsers.Add( userId, null );
+				lock( loggedInUsers )
+					loggedInUsers[ userId ] = null;
 
 			return userId;
 		}

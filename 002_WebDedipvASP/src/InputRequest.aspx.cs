@@ -135,7 +135,7 @@ namespace WebDedip_vASP
 					Global.Logger.Error( "Error while parsing valid Input request.", e );
 				}
 
-				Response.Write( "<script>alert( 'Error while parsing valid Input request: " + e.Message.Replace( "'", "\\'" ) + "' );</script>" );
+				Response.Write( "<script>alert( 'Error while parsing valid Input request: " + HttpUtility.JavaScriptStringEncode( e.Message ) + "' );</script>" );
 			}
 		}
 
@@ -342,6 +342,7 @@ namespace WebDedip_vASP
 			{
 				buffer.AppendFormat( "\nError parsing {0} ! {1}", inputRequestPath, e.Message );
 			}
+			xvr.Close();	// closes the request file too
 
 			if ( buffer.Length > 0 )
 			{

@@ -174,7 +174,7 @@ namespace WebDedip_vASP
 					// remove bogus row from dataset:
 					filesRow.Delete();
 
-					result.InnerHtml = "You have already specified that another process is transferring intermediate file <b>" + fileNameTxt.Text + "</b> to process <b>" + Request[ "destProcName" ] + "</b>.";
+					result.InnerHtml = "You have already specified that another process is transferring intermediate file <b>" + HttpUtility.HtmlEncode( fileNameTxt.Text ) + "</b> to process <b>" + HttpUtility.HtmlEncode( Request[ "destProcName" ] ) + "</b>.";
 				}
 
 				// accept changes to dataset:
@@ -300,7 +300,7 @@ namespace WebDedip_vASP
 					filesRow[ "File_Name" ] = (string) ViewState[ "originalFileName" ];
 					filesRow[ "FileSize" ] = (short) ViewState[ "originalFileSize" ];
 					
-					result.InnerHtml = "You have already specified that another process is transferring intermediate file <b>" + name.Text + "</b> to process <b>" + Request[ "destProcName" ] + "</b>.";
+					result.InnerHtml = "You have already specified that another process is transferring intermediate file <b>" + HttpUtility.HtmlEncode( name.Text ) + "</b> to process <b>" + HttpUtility.HtmlEncode( Request[ "destProcName" ] ) + "</b>.";
 				}
 
 				// accept changes to dataset:

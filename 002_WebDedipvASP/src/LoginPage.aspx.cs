@@ -53,7 +53,8 @@ namespace WebDedip_vASP
 					default:
 						// generate authentication ticket
 						HttpCookie authenticationticket = FormsAuthentication.GetAuthCookie( username.Text, rememberUser.Checked );
-						authenticationticket.Expires = DateTime.Now + new TimeSpan( 7, 0, 0, 0 );  // expire in 7 days
+						if( rememberUser.Checked )
+							authenticationticket.Expires = DateTime.Now + new TimeSpan( 7, 0, 0, 0 );  // expire in 7 days
 						Response.Cookies.Add( authenticationticket );				
 						
 						// set session variables and cache	
@@ -77,7 +78,7 @@ namespace WebDedip_vASP
 					Global.Logger.Error( "Error during log in.", ex );
 				}
 
-				Response.Write( "<script>alert( 'Error during log in: " + ex.Message.Replace( "'", "\\'" ) + "' );</script>" );
+				Response.Write( "<script>alert( 'Error during log in: " + HttpUtility.JavaScriptStringEncode( ex.Message ) + "' );</script>" );
 			}
 		}
 

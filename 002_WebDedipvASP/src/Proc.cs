@@ -594,13 +594,16 @@ namespace WebDedip_vASP{
 					UpdateProcStatus("Ready");
 					UpdateProcAction(ProcActions.COMPLETED);
 					UpdateProcAction(ProcActions.NONE);
-					currentApp.NumReadyProcs++;
-					currentApp.NumBuildingProcs--;
+					lock(currentApp){
+						currentApp.NumReadyProcs++;
+						currentApp.NumBuildingProcs--;
+					}
 				}
 				return;
 			}
 			UpdateProcStatus("Abnormal Build");
-			currentApp.NumBuildingProcs--;
+			lock(currentApp)
+				currentApp.NumBuildingProcs--;
 			if(!wamexception.Equals(""))
 				errors.Add(DateTime.UtcNow + "   " + wamexception);
 			else
@@ -639,7 +642,8 @@ namespace WebDedip_vASP{
 				UpdateProcAction(ProcActions.COMPLETED);
 				UpdateProcStatus("Ready");
 				UpdateProcAction(ProcActions.NONE);
-				currentApp.NumReadyProcs++;
+				lock(currentApp)
+					currentApp.NumReadyProcs++;
 			}else{
 				UpdateProcStatus("Abnormal Build");
 				if(!wamexception.Equals(""))
@@ -650,7 +654,8 @@ namespace WebDedip_vASP{
 							expInfo.UtcDateTime + "   " + expInfo.Error.Message);
 				}
 			}
-			currentApp.NumBuildingProcs--;
+			lock(currentApp)
+				currentApp.NumBuildingProcs--;
 		}
 		private void GetProcFilesAndOutput(bool buildOutput){
 			procStatus = "Retrieving " + (buildOutput ? "Build" : "Run") + " Output";
@@ -679,8 +684,10 @@ namespace WebDedip_vASP{
 				if(buildOutput){
 					UpdateProcStatus("Ready");
 					UpdateProcAction(ProcActions.NONE);
-					currentApp.NumReadyProcs++;
-					currentApp.NumBuildingProcs--;
+					lock(currentApp){
+						currentApp.NumReadyProcs++;
+						currentApp.NumBuildingProcs--;
+					}
 				}else
 					CompleteNormally(currentApp);
 				return;
@@ -694,7 +701,8 @@ namespace WebDedip_vASP{
 			}
 			if(buildOutput){
 				UpdateProcStatus("Abnormal Build");
-				currentApp.NumBuildingProcs--;
+				lock(currentApp)
+					currentApp.NumBuildingProcs--;
 			}else
 				CompleteAbnormally(currentApp);
 		}

@@ -195,6 +195,7 @@ namespace WebDedip_vASP
 				{
 					Global.Logger.Error("",ex);
 				}
+				message.InnerHtml = "Error Occurred: " + HttpUtility.HtmlEncode(ex.Message);
 			}
 		}
 
@@ -222,7 +223,7 @@ namespace WebDedip_vASP
 			int index = file.FileName.LastIndexOf('\\');
 			pathFilename = file.FileName.Substring(++index);
 		
-			(file.InputStream).Read(fileContent,0, fileContentLength);
+			fileContent = new BinaryReader(file.InputStream).ReadBytes(fileContentLength);
 
 			try
 			{
@@ -230,7 +231,7 @@ namespace WebDedip_vASP
 				if (DedipFileManager.SaveFile(id, ds, pathFilename, fileContentType, fileType, fileContent))
 				{
 					// Yes, the row was INSERTED...Display this fact...
-					buffer.Append("<li><span style=\"color:green;\">File <b>" + file.FileName +
+					buffer.Append("<li><span style=\"color:green;\">File <b>" + HttpUtility.HtmlEncode(file.FileName) +
 						"</b> uploaded successfully.");
 					
 					buffer.Append(" </span></li><p></p>");
@@ -254,7 +255,7 @@ namespace WebDedip_vASP
 					Global.Logger.Error("",ex);
 				}
 				buffer.Append("<li>Error Occurred: ");
-				buffer.Append(ex.Message);
+				buffer.Append(HttpUtility.HtmlEncode(ex.Message));
 				buffer.Append("</li><p></p>");
 			}
 			return false;

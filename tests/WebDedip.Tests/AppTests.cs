@@ -97,6 +97,15 @@ namespace WebDedip.Tests
 			Assert.Single(Regex.Matches(files, ">a.txt</div>"));
 			Assert.Equal(one, b.GetBytes(DownloadLink(files, "a.txt")));
 			Assert.Equal(two, b.GetBytes(DownloadLink(files, "b.bin")));
+
+			// an apostrophe or a plus sign in a name stays whole in the page's scripts and links
+			Upload(b, owner, appId, name, ("file0", "it's a+b.txt", new byte[] { 3 }));
+			files = b.Get(FilesUrl(owner, appId, name + "'s"));
+			Assert.Contains("','it\\u0027s a+b.txt','", files);
+			Assert.Contains("&#39;" + name + "\\u0027s&#39;", files);
+			var link = WebUtility.HtmlDecode(Regex.Match(files, "href=\"(DedipFileRequestHandler.ashx\\?[^\"]*fileName=it[^\"]*action=download)\"").Groups[1].Value);
+			Assert.Equal("it's a+b.txt", System.Web.HttpUtility.ParseQueryString(new Uri(new Uri(Browser.Server), link).Query)["fileName"]);
+			Assert.Equal(new byte[] { 3 }, b.GetBytes(link));
 			Delete(b, owner, appId, name);
 		}
 

@@ -22,10 +22,11 @@ namespace WebDedip.Tests
 		public const string Agent = "http://127.0.0.1/DedipAgent1/";
 		readonly HttpClient http;
 		public string Url, Html;
+		public readonly CookieContainer Cookies = new CookieContainer();
 
 		public Browser()
 		{
-			http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = true }) { Timeout = TimeSpan.FromSeconds(120) };
+			http = new HttpClient(new HttpClientHandler { CookieContainer = Cookies, AllowAutoRedirect = true }) { Timeout = TimeSpan.FromSeconds(120) };
 		}
 
 		/// <summary>Logs in at LoginPage.aspx; Dispose logs out again, so the user can log in next time.</summary>

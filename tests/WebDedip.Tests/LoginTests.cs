@@ -1,3 +1,4 @@
+using System;
 using Xunit;
 
 namespace WebDedip.Tests
@@ -8,6 +9,8 @@ namespace WebDedip.Tests
 		public void LogInLandsOnClientAppAndLogOutReturnsToLogin()
 		{
 			var b = Browser.LogIn("bob", "bob1");
+			// remember me unticked: the login lasts as long as the browser session
+			Assert.Equal(DateTime.MinValue, b.Cookies.GetCookies(new Uri(Browser.Server))[".DEDIPAUTH"].Expires);
 			b.Post("logoutBtn");
 			Assert.Contains("LoginPage.aspx", b.Url);
 			Assert.Contains("User bob has successfully logged out.", b.Html);

@@ -202,6 +202,12 @@ namespace WebDedip.Tests
 				Assert.DoesNotContain("value=\"P2\"", m);
 				Assert.DoesNotContain("value=\"FT\"", m);
 				AssertBuildAppEnabled(b, a);
+
+				// an apostrophe in a process name stays inside the page's script strings
+				CreateProc(b, a, "it's", 4, 0);
+				Assert.Contains("&#39;it\\u0027s&#39;", b.Html);
+				b.Post("delBtn");
+				Assert.Contains("Process \"it\\u0027s\" was successfully deleted", b.Html);
 			}
 			finally { DeleteApp(b, a); }
 		}
