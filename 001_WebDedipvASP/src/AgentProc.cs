@@ -119,10 +119,16 @@ namespace WebDedip_vASP {
                     ResetDir("Temp");
 
                 this.proc = Process.Start(startInfo);
+                // Output and errors go to their files as they arrive, so that neither pipe fills and the timeout holds.
+                this.proc.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e) { this.AppendProcOutput("Output", e.Data); };
+                this.proc.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs e) { this.AppendProcOutput("Errors", e.Data); };
+                this.proc.BeginOutputReadLine();
+                this.proc.BeginErrorReadLine();
                 this.proc.WaitForExit(Convert.ToInt32(ConfigurationSettings.AppSettings.Get("compileTimeOut")));
 
-                this.UpdateProcOutput("Output", proc.StandardOutput.ReadToEnd());
-                this.UpdateProcOutput("Errors", proc.StandardError.ReadToEnd());
+                // Once the process has exited, waits for the rest of its output.
+                if (this.proc.HasExited)
+                    this.proc.WaitForExit();
 
                 if (!this.proc.HasExited)
                 {

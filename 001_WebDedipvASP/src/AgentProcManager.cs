@@ -38,13 +38,16 @@ namespace WebDedip_vASP {
         {
             AgentProc agentProc;
             string key = serverHostAddress + "_" + procId;
-            // If a call to the web service isn't made and the information about the process is locally available
-            if (agentProcs.Contains(key))
-                agentProc = (AgentProc)agentProcs[key];
-            else // There isn't a previous call to TransferFiles for this process
+            lock (agentProcs)
             {
-                agentProc = AgentProc.Create(serverHostAddress, procId);
-                agentProcs.Add(key, agentProc);
+                // If a call to the web service isn't made and the information about the process is locally available
+                if (agentProcs.Contains(key))
+                    agentProc = (AgentProc)agentProcs[key];
+                else // There isn't a previous call to TransferFiles for this process
+                {
+                    agentProc = AgentProc.Create(serverHostAddress, procId);
+                    agentProcs.Add(key, agentProc);
+                }
             }
             NDC.Pop();
             NDC.Push(agentProc.NdcContext);
@@ -70,7 +73,8 @@ namespace WebDedip_vASP {
                 fsw.NotifyFilter = NotifyFilters.LastWrite;
                 fsw.Changed += delegate(object sender, FileSystemEventArgs e) { OnUserInputRequest(agentProc, key, e.FullPath); };
                 fsw.EnableRaisingEvents = true;
-                userInputRequests_Watchers.Add(key, fsw);
+                lock (userInputRequests_Watchers)
+                    userInputRequests_Watchers.Add(key, fsw);
             }
             try
             {
@@ -85,11 +89,14 @@ namespace WebDedip_vASP {
                 if (agentProc.Interactive)
                 {
                     ((FileSystemWatcher)userInputRequests_Watchers[key]).EnableRaisingEvents = false;
-                    userInputRequests_Watchers.Remove(key);
+                    ((FileSystemWatcher)userInputRequests_Watchers[key]).Dispose();
+                    lock (userInputRequests_Watchers)
+                        userInputRequests_Watchers.Remove(key);
                 }
                 if (!forwardOutputFiles || agentProc.Aborted || agentProc.ProcError != null)
                 {
-                    agentProcs.Remove(key);
+                    lock (agentProcs)
+                        agentProcs.Remove(key);
                 }
             }
 
@@ -185,7 +192,8 @@ namespace WebDedip_vASP {
         public static void TransferProcFiles(string serverHostAddress, int ownerId, int appId, int procId, bool procInteractive, DataSet ds)
         {
             AgentProc processFiles = new AgentProc(ownerId, appId, procId, procInteractive, serverHostAddress);
-            agentProcs[serverHostAddress + "_" + procId] = processFiles;
+            lock (agentProcs)
+                agentProcs[serverHostAddress + "_" + procId] = processFiles;
 
             processFiles.TransferProcFiles(false, ds);
         }
@@ -266,24 +274,31 @@ namespace WebDedip_vASP {
                 // Verify that there aren't threads associated with the specified app running, in which case this function 
                 // returns false otherwise true after executing the cleanup of all procs of the targeted app.
                 AgentProc agentProc;
-                foreach (DictionaryEntry entry in agentProcs)
+                lock (agentProcs)
                 {
-                    agentProc = (AgentProc)entry.Value;
-                    if (agentProc.AppId == appId && agentProc.Busy)
+                    foreach (DictionaryEntry entry in agentProcs)
                     {
-                        procsAreBusy = true;
-                        break;
+                        agentProc = (AgentProc)entry.Value;
+                        if (agentProc.AppId == appId && agentProc.Busy)
+                        {
+                            procsAreBusy = true;
+                            break;
+                        }
                     }
                 }
 
                 // If the procs belonging to the target app are not busy remove them else leave them in place.
                 if (!procsAreBusy)
                 {
-                    foreach (DictionaryEntry entry in agentProcs)
+                    // A copy is enumerated, as entries are removed from agentProcs by their keys.
+                    lock (agentProcs)
                     {
-                        agentProc = (AgentProc)entry.Value;
-                        if (agentProc.AppId == appId)
-                            agentProcs.Remove(agentProc.ProcId);
+                        foreach (DictionaryEntry entry in new Hashtable(agentProcs))
+                        {
+                            agentProc = (AgentProc)entry.Value;
+                            if (agentProc.AppId == appId)
+                                agentProcs.Remove(entry.Key);
+                        }
                     }
                     // If no procs are busy remove all the proc and input files associated with this app.
                     dirPath = Global.DedipAgentPath + @"\" + serverHostAddress + @"\" + ownerId + @"\" + appId;
