@@ -218,7 +218,6 @@ namespace WebDedip_vASP
 			pathFilename      = null;
 			fileContentType   = file.ContentType; 
 			fileContentLength = file.ContentLength; 
-			fileContent       = new byte[fileContentLength];
 		
 			int index = file.FileName.LastIndexOf('\\');
 			pathFilename = file.FileName.Substring(++index);
