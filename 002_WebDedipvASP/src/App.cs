@@ -511,11 +511,11 @@ namespace WebDedip_vASP
 								DataSet ds = new DataSet();
 								ds.Tables.Add(newInputFileContentTable);
 
-								DedipAgentWebServiceProxy das = DedipAgentWebServiceManager.GetDedipAgentWebService((int) agentIds[i]);
-								appStatus = "Transferring Input files to Agent " + das.AgentName;
+								DedipAgentWebServiceProxy dedipAgentService = DedipAgentWebServiceManager.GetDedipAgentWebService((int) agentIds[i]);
+								appStatus = "Transferring Input files to Agent " + dedipAgentService.AgentName;
 								// The proxy is passed as state so the callback knows which agent
 								// answered. The returned IAsyncResult is not used.
-								IAsyncResult iar = das.BeginTransferInputFiles(ownerId,appId,ds,new AsyncCallback(TransferInputFiles_CallBack),das);
+								IAsyncResult iar = dedipAgentService.BeginTransferInputFiles(ownerId,appId,ds,new AsyncCallback(TransferInputFiles_CallBack),dedipAgentService);
 							}
 							// Closed only after every per-agent result set has been read.
 							rdr.Close();
@@ -548,11 +548,11 @@ namespace WebDedip_vASP
 		{
 			object[] err = null;
 			string failInfo = "";
-			DedipAgentWebServiceProxy das = (DedipAgentWebServiceProxy) ar.AsyncState;
+			DedipAgentWebServiceProxy dedipAgentService = (DedipAgentWebServiceProxy) ar.AsyncState;
 
 			try 
 			{
-				err = das.EndTransferInputFiles(ar);
+				err = dedipAgentService.EndTransferInputFiles(ar);
 			} 
 			catch(System.Net.WebException ex) 
 			{
@@ -573,7 +573,7 @@ namespace WebDedip_vASP
 						cmd.CommandType = CommandType.StoredProcedure;
 
 						cmd.Parameters.Add("@appId",SqlDbType.Int).Value = appId;
-						cmd.Parameters.Add("@nodeId",SqlDbType.Int).Value = das.AgentId;
+						cmd.Parameters.Add("@nodeId",SqlDbType.Int).Value = dedipAgentService.AgentId;
 						cmd.Parameters.Add("@numNodesNeedSendInputFilesTo",SqlDbType.Int).Direction = ParameterDirection.Output;
 
 						con.Open();
@@ -582,7 +582,7 @@ namespace WebDedip_vASP
 					}
 				}
 
-				appStatus = "Input files successfully transferred to Agent " + das.AgentName;
+				appStatus = "Input files successfully transferred to Agent " + dedipAgentService.AgentName;
 				if(numNodesNeedSendInputFilesTo == 0) //Finish when sent to all nodes
 				{
 					appStatus = "Input files transferred successfully to all Agents";
@@ -592,7 +592,7 @@ namespace WebDedip_vASP
 			}
 			else
 			{
-				appStatus = "Error transferring Input files to Agent " + das.AgentName;
+				appStatus = "Error transferring Input files to Agent " + dedipAgentService.AgentName;
 				lock(appErrors)
 					if(!failInfo.Equals(""))
 						appErrors.Add(DateTime.UtcNow.ToString() + "   " + failInfo);

@@ -202,7 +202,7 @@ namespace WebDedip_vASP
 					{
 						proc.UpdateProcStatus("Raw");
 						if (Session["appStatus"].Equals("Configured"))
-							Session["appstatus"] = "Raw";
+							Session["appStatus"] = "Raw";
 					}
 				}
 			}
@@ -220,7 +220,7 @@ namespace WebDedip_vASP
 					{
 						proc.UpdateProcStatus("Raw");
 						if (Session["appStatus"].Equals("Configured"))
-							Session["appstatus"] = "Raw";
+							Session["appStatus"] = "Raw";
 					}
 				}
 			}

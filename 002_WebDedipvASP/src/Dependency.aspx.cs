@@ -149,7 +149,7 @@ namespace WebDedip_vASP {
 
 		protected void ContinueBtn_Click( object sender, System.EventArgs e ) {
 
-			int destProcId = -1;
+			int depId = -1;
 
 			try {
 				using( SqlConnection conn = new SqlConnection( ConfigurationSettings.AppSettings[ "DedipDbCon" ] ) ) {
@@ -166,11 +166,11 @@ namespace WebDedip_vASP {
 						cmd.ExecuteNonQuery();
 
 						// get the dependency id
-						destProcId = ( int ) cmd.Parameters[ "@depId" ].Value;
+						depId = ( int ) cmd.Parameters[ "@depId" ].Value;
 					}
 				}
 
-				Response.Write( "<script>top.returnValue=\"IntermediateFiles.aspx?depId=" + destProcId + "&sourceProcName=" + HttpUtility.UrlEncode( sourcePDL.SelectedItem.Text ) + "&destProcName=" + HttpUtility.UrlEncode( destPDL.SelectedItem.Text ) + "&destProcId=" + HttpUtility.UrlEncode( destPDL.SelectedValue ) + "&mode=" + HttpUtility.UrlEncode( Request[ "mode" ] ) + "&newDep=true\";</script>" );
+				Response.Write( "<script>top.returnValue=\"IntermediateFiles.aspx?depId=" + depId + "&sourceProcName=" + HttpUtility.UrlEncode( sourcePDL.SelectedItem.Text ) + "&destProcName=" + HttpUtility.UrlEncode( destPDL.SelectedItem.Text ) + "&destProcId=" + HttpUtility.UrlEncode( destPDL.SelectedValue ) + "&mode=" + HttpUtility.UrlEncode( Request[ "mode" ] ) + "&newDep=true\";</script>" );
 				Response.Write( "<script>window.close();</script>" );
 			}
 			catch( Exception ex ) {

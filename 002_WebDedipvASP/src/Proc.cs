@@ -455,15 +455,15 @@ namespace WebDedip_vASP{
 		/// </summary>
 		public void Delete(){
 			using(SqlConnection dedipDbCon = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["DedipDbCon"])){
-				using(SqlCommand factorDelProc = new SqlCommand("DelProc", dedipDbCon)){
-					factorDelProc.CommandType = CommandType.StoredProcedure;
-					factorDelProc.Parameters.Add("@procId", 
+				using(SqlCommand delProc = new SqlCommand("DelProc", dedipDbCon)){
+					delProc.CommandType = CommandType.StoredProcedure;
+					delProc.Parameters.Add("@procId", 
 							SqlDbType.Int).Value = procId;
-    					factorDelProc.Parameters.Add("@fileTransfer", SqlDbType.Bit).Value = 
+    					delProc.Parameters.Add("@fileTransfer", SqlDbType.Bit).Value = 
 							procName.Equals("FT");
-					factorDelProc.Parameters.Add("@appId", SqlDbType.Int).Value = appId;
+					delProc.Parameters.Add("@appId", SqlDbType.Int).Value = appId;
 					dedipDbCon.Open();
-					factorDelProc.ExecuteNonQuery();
+					delProc.ExecuteNonQuery();
 				}
 			}
 			string procCacheFolderPath = Global.DedipServerPath + "\\" + ownerId + "\\" 
@@ -573,7 +573,7 @@ namespace WebDedip_vASP{
 		/// </summary>
 		private void TransferProcFiles_CallBack(IAsyncResult ar){
 			object[] results = null;
-			string wamexception = "";
+			string webExceptionMessage = "";
 			DedipAgentWebServiceProxy dedipAgentService = (DedipAgentWebServiceProxy)ar.AsyncState;
 			try{
 				results = dedipAgentService.EndTransferProcFiles(ar);
@@ -581,12 +581,12 @@ namespace WebDedip_vASP{
 				using(NDC.Push(ownerId + " :: " + appId + " :: " + procId)){
 					Global.Logger.Error("", we);
 				}
-				wamexception = we.Message;
+				webExceptionMessage = we.Message;
 			}
 			App currentApp = AppManager.GetApp(appId);
 			// Without a source build the proc becomes Ready here. With one, the building counter
 			// stays as it is until the compile callback.
-			if(wamexception.Equals("") && results == null){
+			if(webExceptionMessage.Equals("") && results == null){
 				if(sourceBuild){
 					UpdateProcAction(ProcActions.COMPILE_SOURCE_FILES_ON_AGENT);
 					CompileSourceFiles();
@@ -604,8 +604,8 @@ namespace WebDedip_vASP{
 			UpdateProcStatus("Abnormal Build");
 			lock(currentApp)
 				currentApp.NumBuildingProcs--;
-			if(!wamexception.Equals(""))
-				errors.Add(DateTime.UtcNow + "   " + wamexception);
+			if(!webExceptionMessage.Equals(""))
+				errors.Add(DateTime.UtcNow + "   " + webExceptionMessage);
 			else
     				errors.Add(((DateTime)results[0]) + "   " + ((Exception)results[1]).Message);
 		}
@@ -617,12 +617,12 @@ namespace WebDedip_vASP{
 		}
 		/// <summary>
 		/// The building counter drops whatever the outcome, so each compiled proc must reach this
-		/// callback once. A WebException leaves result null, which the wamexception test must rule
+		/// callback once. A WebException leaves result null, which the webExceptionMessage test must rule
 		/// out before GetType is called.
 		/// </summary>
 		private void CompileSourceFiles_CallBack(IAsyncResult ar){
 			object result = null;
-			string wamexception = "";
+			string webExceptionMessage = "";
 			DedipAgentWebServiceProxy dedipAgentService = (DedipAgentWebServiceProxy)ar.AsyncState;
 			try{
 				result = dedipAgentService.EndCompileSourceFiles(ar);
@@ -630,10 +630,10 @@ namespace WebDedip_vASP{
 				using(NDC.Push(ownerId + " :: " + appId + " :: " + procId)){
 					Global.Logger.Error("", we);
 				}
-				wamexception = we.Message;
+				webExceptionMessage = we.Message;
 			}
 			App currentApp = AppManager.GetApp(appId);
-			if((wamexception.Equals("")) && 
+			if((webExceptionMessage.Equals("")) && 
 					result.GetType() == typeof(ProcFilesAndOutput)){
 				// The action steps through GET_BUILD_OUTPUT, COMPLETED, then NONE. A crash part
 				// way through leaves a resumable step in the database.
@@ -646,8 +646,8 @@ namespace WebDedip_vASP{
 					currentApp.NumReadyProcs++;
 			}else{
 				UpdateProcStatus("Abnormal Build");
-				if(!wamexception.Equals(""))
-					errors.Add(DateTime.UtcNow + "   " + wamexception);
+				if(!webExceptionMessage.Equals(""))
+					errors.Add(DateTime.UtcNow + "   " + webExceptionMessage);
 				else{
 					ExceptionInfo expInfo = (ExceptionInfo)result;
 					errors.Add(
@@ -665,7 +665,7 @@ namespace WebDedip_vASP{
 		}
 		private void GetProcFilesAndOutput_CallBack(IAsyncResult ar){
 			object result = null;
-			string wamexception = "";
+			string webExceptionMessage = "";
 			DedipAgentWebServiceProxy dedipAgentService = (DedipAgentWebServiceProxy)ar.AsyncState;
 			try{
 				result = dedipAgentService.EndGetProcFilesAndOutput(ar);
@@ -673,11 +673,11 @@ namespace WebDedip_vASP{
 				using(NDC.Push(ownerId + " :: " + appId + " :: " + procId)){
 					Global.Logger.Error("", we);
 				}
-				wamexception = we.Message;
+				webExceptionMessage = we.Message;
 			}
 			App currentApp = AppManager.GetApp(appId);
 			bool buildOutput = (procAction == ProcActions.GET_BUILD_OUTPUT_FROM_AGENT);
-			if(wamexception.Equals("") && 
+			if(webExceptionMessage.Equals("") && 
 					result.GetType() == typeof(ProcFilesAndOutput)){
 				SaveProcOutput(buildOutput, (ProcFilesAndOutput)result);
 				UpdateProcAction(ProcActions.COMPLETED);
@@ -692,8 +692,8 @@ namespace WebDedip_vASP{
 					CompleteNormally(currentApp);
 				return;
 			}
-			if(!wamexception.Equals(""))
-				errors.Add(DateTime.UtcNow + "   " + wamexception);
+			if(!webExceptionMessage.Equals(""))
+				errors.Add(DateTime.UtcNow + "   " + webExceptionMessage);
 			else{
 				ExceptionInfo expInfo = (ExceptionInfo)result;
 				errors.Add(
@@ -733,7 +733,7 @@ namespace WebDedip_vASP{
 		}
 		private void RunProc_CallBack(IAsyncResult ar){
 			object result = null;
-			string wamexception = "";
+			string webExceptionMessage = "";
 			DedipAgentWebServiceProxy dedipAgentService = (DedipAgentWebServiceProxy)ar.AsyncState;
 			try{
 				result = dedipAgentService.EndRunProc(ar);
@@ -741,21 +741,21 @@ namespace WebDedip_vASP{
 				using(NDC.Push(ownerId + " :: " + appId + " :: " + procId)){
 					Global.Logger.Error("", we);
 				}
-				wamexception = we.Message;
+				webExceptionMessage = we.Message;
 			}
 			// An aborted run is counted by AbortProc_CallBack.
 			if(statusBeforeAbort != null)
 				return;
 			App currentApp = AppManager.GetApp(appId);
-			if(wamexception.Equals("") && 
+			if(webExceptionMessage.Equals("") && 
 					result.GetType() == typeof(ProcFilesAndOutput)){
 				UpdateProcAction(ProcActions.GET_RUN_OUTPUT_FROM_AGENT);
 				SaveProcOutput(false, (ProcFilesAndOutput)result);
 				UpdateProcAction(ProcActions.COMPLETED);
 				CompleteNormally(currentApp);
 			}else{
-				if(!wamexception.Equals(""))
-					errors.Add(DateTime.UtcNow + "   " + wamexception);
+				if(!webExceptionMessage.Equals(""))
+					errors.Add(DateTime.UtcNow + "   " + webExceptionMessage);
 				else{
 					ExceptionInfo expInfo = (ExceptionInfo)result;
 					errors.Add(
@@ -805,7 +805,7 @@ namespace WebDedip_vASP{
 		}
 		private void ForwardOutputFiles_CallBack(IAsyncResult ar){
 			object[] results = null;
-			string wamexception = "";
+			string webExceptionMessage = "";
 			DedipAgentWebServiceProxy dedipAgentService = (DedipAgentWebServiceProxy)ar.AsyncState;
 			try{
 				results = dedipAgentService.EndForwardOutputFiles(ar);
@@ -813,16 +813,16 @@ namespace WebDedip_vASP{
 				using(NDC.Push(ownerId + " :: " + appId + " :: " + procId)){
 					Global.Logger.Error("", we);
 				}
-				wamexception = we.Message;
+				webExceptionMessage = we.Message;
 			}
 			App currentApp = AppManager.GetApp(appId);
-			if(wamexception.Equals("") && results == null){
+			if(webExceptionMessage.Equals("") && results == null){
 				UpdateProcAction(ProcActions.COMPLETED);
 				CompleteNormally(currentApp);
 				return;
 			}
-			if(!wamexception.Equals(""))
-				errors.Add(DateTime.UtcNow + "   " + wamexception);
+			if(!webExceptionMessage.Equals(""))
+				errors.Add(DateTime.UtcNow + "   " + webExceptionMessage);
 			else
 				errors.Add(((DateTime)results[0]) + "   " + ((Exception)results[1]).Message);
 			CompleteAbnormally(currentApp);
@@ -840,7 +840,7 @@ namespace WebDedip_vASP{
 		}
 		private void SuspendProc_CallBack(IAsyncResult ar){
 			object[] results = null;
-			string wamexception = "";
+			string webExceptionMessage = "";
 			DedipAgentWebServiceProxy dedipAgentService = (DedipAgentWebServiceProxy)ar.AsyncState;
 			try{
 				results = dedipAgentService.EndSuspendProc(ar);
@@ -848,21 +848,21 @@ namespace WebDedip_vASP{
 				using(NDC.Push(ownerId + " :: " + appId + " :: " + procId)){
 					Global.Logger.Error("", we);
 				}
-				wamexception = we.Message;
+				webExceptionMessage = we.Message;
 			}
 
 			App currentApp = AppManager.GetApp(appId);
 			// Running is decremented whatever the outcome. On failure the proc counts as completed
 			// abnormally, not as suspended.
 			currentApp.NumRunningProcs--;
-			if(wamexception.Equals("") && results == null){
+			if(webExceptionMessage.Equals("") && results == null){
 				procStatus = "Suspended";
 				currentApp.NumSuspendedProcs++;
 			}else{
 				UpdateProcStatus("Abnormal Completion");
 				currentApp.NumProcsCompletedAbnormally++;
-				if(!wamexception.Equals(""))
-					errors.Add(DateTime.UtcNow + "   " + wamexception);
+				if(!webExceptionMessage.Equals(""))
+					errors.Add(DateTime.UtcNow + "   " + webExceptionMessage);
 				else
     					errors.Add(((DateTime)results[0]) + "   " + ((Exception)results[1]).Message);
 			}
@@ -877,7 +877,7 @@ namespace WebDedip_vASP{
 		}
 		private void ResumeProc_CallBack(IAsyncResult ar){
 			object[] results = null;
-			string wamexception = "";
+			string webExceptionMessage = "";
 			DedipAgentWebServiceProxy dedipAgentService = (DedipAgentWebServiceProxy)ar.AsyncState;
 			try{
 				results = dedipAgentService.EndResumeProc(ar);
@@ -885,20 +885,20 @@ namespace WebDedip_vASP{
 				using(NDC.Push(ownerId + " :: " + appId + " :: " + procId)){
 					Global.Logger.Error("", we);
 				}
-				wamexception = we.Message;
+				webExceptionMessage = we.Message;
 			}
 
 			App currentApp = AppManager.GetApp(appId);
 			// Mirrors SuspendProc_CallBack: the suspended count drops before the outcome is known.
 			currentApp.NumSuspendedProcs--;
-			if(wamexception.Equals("") && results == null){
+			if(webExceptionMessage.Equals("") && results == null){
 				procStatus = "Running";
 				currentApp.NumRunningProcs++;
 			}else{
 				UpdateProcStatus("Abnormal Completion");
 				currentApp.NumProcsCompletedAbnormally++;
-				if(!wamexception.Equals(""))
-					errors.Add(DateTime.UtcNow + "   " + wamexception);
+				if(!webExceptionMessage.Equals(""))
+					errors.Add(DateTime.UtcNow + "   " + webExceptionMessage);
 				else
     					errors.Add(((DateTime)results[0]) + "   " + ((Exception)results[1]).Message);
 			}
@@ -921,7 +921,7 @@ namespace WebDedip_vASP{
 		}
 		private void AbortProc_CallBack(IAsyncResult ar){
 			object[] results = null;
-			string wamexception = "";
+			string webExceptionMessage = "";
 			DedipAgentWebServiceProxy dedipAgentService = (DedipAgentWebServiceProxy)ar.AsyncState;
 			try{
 				results = dedipAgentService.EndAbortProc(ar);
@@ -929,7 +929,7 @@ namespace WebDedip_vASP{
 				using(NDC.Push(ownerId + " :: " + appId + " :: " + procId)){
 					Global.Logger.Error("", we);
 				}
-				wamexception = we.Message;
+				webExceptionMessage = we.Message;
 			}
 
 			App currentApp = AppManager.GetApp(appId);
@@ -946,8 +946,8 @@ namespace WebDedip_vASP{
 				break;
 			}
 			UpdateProcStatus("Abnormal Completion");
-			if(!wamexception.Equals(""))
-				errors.Add(DateTime.UtcNow + "   " + wamexception);
+			if(!webExceptionMessage.Equals(""))
+				errors.Add(DateTime.UtcNow + "   " + webExceptionMessage);
 			else if(results != null)
 				errors.Add(((DateTime)results[0]) + "   " + ((Exception)results[1]).Message);
 			lock(currentApp){

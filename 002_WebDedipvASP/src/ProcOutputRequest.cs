@@ -37,22 +37,22 @@ namespace WebDedip_vASP
 		{
 			DedipAgentWebServiceProxy agent = DedipAgentWebServiceManager.GetDedipAgentWebService(Convert.ToInt32(Request["nodeId"]));
 			
-			IAsyncResult result = agent.BeginGetProcOutput( Convert.ToInt32(Request["procId"]),Convert.ToBoolean(Request["getErrors"]), null, null);
+			IAsyncResult asyncResult = agent.BeginGetProcOutput( Convert.ToInt32(Request["procId"]),Convert.ToBoolean(Request["getErrors"]), null, null);
 			
 			try 
 			{
 				// wait for the delegate to finish for configured time
-				result.AsyncWaitHandle.WaitOne( Convert.ToInt32( ConfigurationSettings.AppSettings["procOutputRequestTimeOut"]), false );
+				asyncResult.AsyncWaitHandle.WaitOne( Convert.ToInt32( ConfigurationSettings.AppSettings["procOutputRequestTimeOut"]), false );
 				
 
-				if ( !result.IsCompleted ) 
+				if ( !asyncResult.IsCompleted ) 
 				{
-					((System.Web.Services.Protocols.WebClientAsyncResult) result).Abort();
+					((System.Web.Services.Protocols.WebClientAsyncResult) asyncResult).Abort();
 					this.result.InnerText = "The agent did not answer in time.";
 				} 
 				else 
 				{
-					object[] response = agent.EndGetProcOutput( result );
+					object[] response = agent.EndGetProcOutput( asyncResult );
 				
 					if (response.Length == 1)
 						output.Text = (string)response[0];
