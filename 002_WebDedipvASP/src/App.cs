@@ -514,8 +514,8 @@ namespace WebDedip_vASP
 								DedipAgentWebServiceProxy dedipAgentService = DedipAgentWebServiceManager.GetDedipAgentWebService((int) agentIds[i]);
 								appStatus = "Transferring Input files to Agent " + dedipAgentService.AgentName;
 								// The proxy is passed as state so the callback knows which agent
-								// answered. The returned IAsyncResult is not used.
-								IAsyncResult iar = dedipAgentService.BeginTransferInputFiles(ownerId,appId,ds,new AsyncCallback(TransferInputFiles_CallBack),dedipAgentService);
+								// answered.
+								dedipAgentService.BeginTransferInputFiles(ownerId,appId,ds,new AsyncCallback(TransferInputFiles_CallBack),dedipAgentService);
 							}
 							// Closed only after every per-agent result set has been read.
 							rdr.Close();

@@ -204,7 +204,7 @@ namespace WebDedip_vASP
 				{
 					app = (App) a.Value;
 					if(app.OwnerId == owner && app.AppStatus.Equals("Ready"))
-						ids.Add((int) a.Key);
+						ids.Add(a.Key);
 				}
 
 				foreach(int id in ids)

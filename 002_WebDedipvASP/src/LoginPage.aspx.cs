@@ -61,8 +61,6 @@ namespace WebDedip_vASP
 						Session.Add( "userName", username.Text );	
 						Session.Add( "userId", userId );
 
-						// URL of the page originally requested before authentication:
-						string origUrlPageRequest = FormsAuthentication.GetRedirectUrl( username.Text, rememberUser.Checked );
 						Response.Redirect( "ClientApp.aspx" );
 						break;
 				}

@@ -53,7 +53,7 @@ namespace WebDedip_vASP{
 			private bool runBatUploaded;
 			private bool interactive;
 			private bool inputRequest;
-			private Proc.ProcActions procAction;
+			private ProcActions procAction;
 			private DateTime irTimeoutDate;
 			private string statusBeforeAbort;
 
@@ -333,7 +333,7 @@ namespace WebDedip_vASP{
 							interactive      = reader.GetBoolean(4);
 							sourceBuild      = reader.GetBoolean(5);
 						}
-						procAction = (Proc.ProcActions)Convert.ToInt16(reader.GetSqlValue(6).ToString());
+						procAction = (ProcActions)Convert.ToInt16(reader.GetSqlValue(6).ToString());
 					}
 					// The result set order is executables first, then sources. The source set is
 					// read only when sourceBuild is set, so the stored procedure must return them
@@ -555,7 +555,7 @@ namespace WebDedip_vASP{
 				procStatus = "Transfering Process Files to Agent " + dedipAgentService.AgentName;
 				// The method returns right away. The result arrives in TransferProcFiles_CallBack
 				// on another thread.
-				IAsyncResult ar1 = dedipAgentService.BeginTransferProcFiles(
+				dedipAgentService.BeginTransferProcFiles(
 						ownerId, appId, procId, buildFiles, interactive, 
 						new AsyncCallback(TransferProcFiles_CallBack), dedipAgentService);
 				break;
@@ -612,7 +612,7 @@ namespace WebDedip_vASP{
 		private void CompileSourceFiles(){
 			procStatus = "Compiling Source Files";
 			DedipAgentWebServiceProxy dedipAgentService = DedipAgentWebServiceManager.GetDedipAgentWebService(nodeId);
-			IAsyncResult ar1 = dedipAgentService.BeginCompileSourceFiles(procId,
+			dedipAgentService.BeginCompileSourceFiles(procId,
 					new AsyncCallback(CompileSourceFiles_CallBack), dedipAgentService);
 		}
 		/// <summary>
@@ -660,7 +660,7 @@ namespace WebDedip_vASP{
 		private void GetProcFilesAndOutput(bool buildOutput){
 			procStatus = "Retrieving " + (buildOutput ? "Build" : "Run") + " Output";
 			DedipAgentWebServiceProxy dedipAgentService = DedipAgentWebServiceManager.GetDedipAgentWebService(nodeId);
-			IAsyncResult ar1 = dedipAgentService.BeginGetProcFilesAndOutput(procId, buildOutput,
+			dedipAgentService.BeginGetProcFilesAndOutput(procId, buildOutput,
 					new AsyncCallback(GetProcFilesAndOutput_CallBack), dedipAgentService);
 		}
 		private void GetProcFilesAndOutput_CallBack(IAsyncResult ar){
@@ -720,7 +720,7 @@ namespace WebDedip_vASP{
 				}
 				DedipAgentWebServiceProxy dedipAgentService = DedipAgentWebServiceManager.GetDedipAgentWebService(nodeId);
 				// With child dependencies the agent keeps the outputs for them to be forwarded.
-				IAsyncResult ar1 = dedipAgentService.BeginRunProc(procId, GetChildDeps().Count > 0,
+				dedipAgentService.BeginRunProc(procId, GetChildDeps().Count > 0,
 						new AsyncCallback(RunProc_CallBack), dedipAgentService);
 				break;
 			case ProcActions.GET_RUN_OUTPUT_FROM_AGENT:
@@ -800,7 +800,7 @@ namespace WebDedip_vASP{
 			intermediateFilesDS.Tables.Add("IntermediateFiles").Columns.Add("FileName", typeof(string));
 			foreach(string fileName in GetIoDeps())
 				intermediateFilesDS.Tables[0].Rows.Add(new object[]{fileName});
-			IAsyncResult ar1 = dedipAgentService.BeginForwardOutputFiles(sourceProc.ProcId, destNodePath,
+			dedipAgentService.BeginForwardOutputFiles(sourceProc.ProcId, destNodePath,
 					intermediateFilesDS, new AsyncCallback(ForwardOutputFiles_CallBack), dedipAgentService);
 		}
 		private void ForwardOutputFiles_CallBack(IAsyncResult ar){
@@ -834,7 +834,7 @@ namespace WebDedip_vASP{
 			if(procAction == ProcActions.NONE){
 				procStatus = "Suspending";
 				DedipAgentWebServiceProxy dedipAgentService = DedipAgentWebServiceManager.GetDedipAgentWebService(nodeId);
-				IAsyncResult ar = dedipAgentService.BeginSuspendProc(procId,
+				dedipAgentService.BeginSuspendProc(procId,
 					new AsyncCallback(SuspendProc_CallBack), dedipAgentService);
 			}
 		}
@@ -871,7 +871,7 @@ namespace WebDedip_vASP{
 			if(procAction == ProcActions.NONE){
 				procStatus = "Resuming";
 				DedipAgentWebServiceProxy dedipAgentService = DedipAgentWebServiceManager.GetDedipAgentWebService(nodeId);
-				IAsyncResult ar = dedipAgentService.BeginResumeProc(procId,
+				dedipAgentService.BeginResumeProc(procId,
 					new AsyncCallback(ResumeProc_CallBack), dedipAgentService);
 			}
 		}
@@ -914,7 +914,7 @@ namespace WebDedip_vASP{
 				statusBeforeAbort = procStatus;
 				procStatus = "Aborting";
 				DedipAgentWebServiceProxy dedipAgentService = DedipAgentWebServiceManager.GetDedipAgentWebService(nodeId);
-				IAsyncResult ar = dedipAgentService.BeginAbortProc(procId,
+				dedipAgentService.BeginAbortProc(procId,
 					new AsyncCallback(AbortProc_CallBack), dedipAgentService);
 				break;
 			}
