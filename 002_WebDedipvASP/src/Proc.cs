@@ -361,7 +361,7 @@ namespace WebDedip_vASP{
 		/// This constructor is used on when inserting a new proc into the database.
 		/// 
 		/// It does not populate:
-		/// 	startExecTime, HybridDictionarys
+		/// 	startExecTime, executableFiles, sourceFiles
 		/// </summary>
 		public Proc(int ownerId, int appId, int procId, string procName, int row,
 				int col, string terminalId, string execTime, bool interactive,
